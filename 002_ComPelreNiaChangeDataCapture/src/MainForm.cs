@@ -1240,7 +1240,7 @@ namespace Com.PelreNia.ChangeDataCapture
 
         private void aboutToolStripMenuItem_Click(object sender, EventArgs e)
         {
-            SplashScreen ss = new SplashScreen(SplashType.Application, int.MaxValue);
+            SplashScreen ss = new SplashScreen(SplashType.Manager, int.MaxValue);
             ss.ShowDialog();
         }
 

@@ -26,13 +26,13 @@ namespace Com.PelreNia.ChangeDataCapture
         {
             switch (dbType)
             {
-                case CdcDatabaseType.Staging:
+                case CdcDatabaseType.StagingDatabase:
                     ExecuteStagingSetup();
                     break;
-                case CdcDatabaseType.Storage:
+                case CdcDatabaseType.StorageDatabase:
                     ExecuteStorageSetup();
                     break;
-                case CdcDatabaseType.SourceTracked:
+                case CdcDatabaseType.TrackedDatabase:
                     ExecuteTrackedSetup();
                     break;
             }

@@ -662,7 +662,7 @@ namespace Com.PelreNia.ChangeDataCapture
             {
                 if (userState != null)
                 {
-                    _backWorker.ReportProgress(percentProgress, new AsyncWorkProgressState(AsyncWorkProgressType.Info, userState));
+                    _backWorker.ReportProgress(percentProgress, new AsyncWorkProgressState(AsyncWorkProgressType.UserFeedback, userState));
                 }
                 else
                 {

@@ -1,0 +1,8 @@
+namespace Com.Talvenor.CdcCdcCommon
+{
+    public enum SplashType
+    {
+        Manager,
+        Viewer
+    }
+}
