@@ -606,6 +606,7 @@ namespace SqlServerStandIn
             string parent = null;
             bool exists = Scalar("SELECT 1 FROM compat.modules WHERE db = @db AND lower(name) = lower(@n)", new NpgsqlParameter("db", _db), new NpgsqlParameter("n", name)) != null;
             if (exists && !orAlter) throw new SqlError(2714, "There is already an object named '" + name + "' in the database.");
+            if (exists) DropModule(type, name);
             if (type == "TR")
             {
                 at++;
@@ -618,7 +619,6 @@ namespace SqlServerStandIn
             {
                 CreateFunction(s, at, name);
             }
-            if (exists) DropModule(type, name);
             Scalar("INSERT INTO compat.modules(db, name, type, parent, definition) VALUES (@db, @n, @t, @p, @d)",
                 new NpgsqlParameter("db", _db), new NpgsqlParameter("n", name), new NpgsqlParameter("t", type),
                 new NpgsqlParameter("p", (object)parent ?? DBNull.Value), new NpgsqlParameter("d", definition));

@@ -1,0 +1,158 @@
+using System;
+using System.Data;
+using System.Data.SqlClient;
+using System.Linq;
+using Com.PelreNia.ChangeDataCapture;
+using Xunit;
+
+namespace CdcTests
+{
+    /// <summary>
+    /// The database jobs against the SQL Server stand-in (started by .ci/run; its address, login and
+    /// password come from CDC_TEST_SERVER, CDC_TEST_LOGIN and CDC_TEST_PASSWORD). Enlist=false keeps
+    /// the connections out of the TransactionScope, which Mono can't complete.
+    /// </summary>
+    public class DatabaseTests
+    {
+        private readonly string _shop, _stage, _store;
+
+        public DatabaseTests()
+        {
+            string suffix = Guid.NewGuid().ToString("N").Substring(0, 8);
+            _shop = "Shop" + suffix;
+            _stage = "Stage" + suffix;
+            _store = "Store" + suffix;
+            foreach (string db in new[] { _shop, _stage, _store }) Sql("master", "CREATE DATABASE " + db);
+            Sql(_shop, "CREATE TABLE Customer (ID int NOT NULL PRIMARY KEY, Name nvarchar(50), City nvarchar(50), Note nvarchar(50))");
+            new CdcDatabaseSetup(Cs(_shop)).Setup(CdcDatabaseType.TrackedDatabase);
+            new CdcDatabaseSetup(Cs(_stage)).Setup(CdcDatabaseType.StagingDatabase);
+            new CdcDatabaseSetup(Cs(_store)).Setup(CdcDatabaseType.StorageDatabase);
+        }
+
+        private static string Cs(string db)
+        {
+            return "Data Source=" + (Environment.GetEnvironmentVariable("CDC_TEST_SERVER") ?? "127.0.0.1,14330") + ";Initial Catalog=" + db +
+                ";User ID=" + (Environment.GetEnvironmentVariable("CDC_TEST_LOGIN") ?? "sa") +
+                ";Password=" + Environment.GetEnvironmentVariable("CDC_TEST_PASSWORD") + ";Enlist=false";
+        }
+
+        private static object Sql(string db, string sql)
+        {
+            using (SqlConnection conn = new SqlConnection(Cs(db)))
+            using (SqlCommand cmd = new SqlCommand(sql, conn))
+            {
+                conn.Open();
+                return cmd.ExecuteScalar();
+            }
+        }
+
+        /// <summary>Installs tracking of the given Customer columns, as the Manager's Install step does.</summary>
+        private SourceTable Install(params string[] columns)
+        {
+            SourceTable table = Customer();
+            foreach (string column in columns) table.Columns[column].ActivateTracking = true;
+            new CdcSchemaInstaller(Cs(_shop), Cs(_stage), Cs(_store)).InstallTableTracking(table);
+            return Customer();
+        }
+
+        private SourceTable Customer()
+        {
+            SourceSchemaFactory factory = new SourceSchemaFactory(Cs(_shop));
+            factory.InitializeFactory();
+            return factory.CreateAllSourceTables(false).Single(t => t.TableName.Equals("Customer", StringComparison.OrdinalIgnoreCase));
+        }
+
+        private int Process()
+        {
+            return new CdcProcessor(Cs(_stage), Cs(_store), Cs(_shop)).FullProcess();
+        }
+
+        /// <summary>Column name, command type and value of each stored value of a row, as the Viewer reads them.</summary>
+        private string[] History(long rowId)
+        {
+            SourceRecordHistoryProvider provider = new SourceRecordHistoryProvider(Cs(_store));
+            string table = provider.GetTables().Keys.Single();
+            DataTable columns = provider.GetTableColumns(table);
+            return provider.GetSrcRecordHistory(new SourceRecord(table, rowId)).Rows.Cast<DataRow>()
+                .Select(r => columns.Select("ID = " + r["SourceColumnId"])[0]["Name"] + " " + r["CmdType"] + " " + r["SourceFieldValue"]).ToArray();
+        }
+
+        [Fact]
+        public void ChangesOfATrackedTable_MoveFromStageToStore_AndMakeTheRowsHistory()
+        {
+            SourceTable table = Install("ID", "Name", "City");
+            Assert.True(table.IsTracked);
+            Assert.Equal(new[] { "id", "name", "city" }, table.GetToActivateColNames());
+
+            Sql(_shop, "INSERT INTO Customer VALUES (1, 'Ann', 'Oslo', 'a')");
+            Sql(_shop, "INSERT INTO Customer SELECT 2, 'Bob', 'Rome', 'b' UNION ALL SELECT 3, 'Cid', 'Bern', 'c'");
+            Sql(_shop, "UPDATE Customer SET City = 'Paris' WHERE ID IN (2, 3)");
+            Assert.Equal(3L, Sql(_stage, "SELECT COUNT(*) FROM ChangeTransaction"));
+
+            Assert.Equal(3, Process());
+            Assert.Equal(0L, Sql(_stage, "SELECT COUNT(*) FROM ChangeTransaction"));
+            Assert.Equal(new[] { "id INSERT 2", "name INSERT Bob", "city INSERT Rome", "city UPDATE Paris" }, History(2));
+            Assert.Equal(new[] { "id INSERT 1", "name INSERT Ann", "city INSERT Oslo" }, History(1));
+            Assert.Empty(History(42));
+            Assert.Equal("0x07", Sql(_store, "SELECT MAX(TrackingMask) FROM ChangeTransaction"));
+            Assert.Equal(0, Process());
+        }
+
+        [Fact]
+        public void ADelete_StoresTheOldValues_AndAnUpdateOfUntrackedColumnsStoresNone()
+        {
+            Install("ID", "Name");
+            Sql(_shop, "INSERT INTO Customer VALUES (7, 'Eve', 'Kyiv', 'a')");
+            Sql(_shop, "UPDATE Customer SET Note = 'b', City = 'Lviv' WHERE ID = 7");
+            Sql(_shop, "DELETE FROM Customer WHERE ID = 7");
+            Assert.Equal(3, Process());
+            Assert.Equal(new[] { "id INSERT 7", "name INSERT Eve", "id DELETE 7", "name DELETE Eve" }, History(7));
+            Assert.Equal(3L, Sql(_store, "SELECT COUNT(*) FROM ChangeTransaction"));
+        }
+
+        [Fact]
+        public void InstallingATrackedTableAgain_KeepsItsStoreRows_AndTracksTheNewColumns()
+        {
+            Install("ID", "Name");
+            SourceTable table = Install("ID", "Name", "City");
+            Assert.Equal(new[] { "id", "name", "city" }, table.GetToActivateColNames());
+            Assert.Equal(1L, Sql(_store, "SELECT COUNT(*) FROM SourceTable"));
+            Assert.Equal("name,city", Sql(_store, "SELECT MAX(CASE OrdinalPosition WHEN 2 THEN Name END) + ',' + MAX(CASE OrdinalPosition WHEN 3 THEN Name END) FROM SourceColumn"));
+
+            Sql(_shop, "INSERT INTO Customer VALUES (5, 'Dan', 'Riga', 'a')");
+            Assert.Equal(1, Process());
+            Assert.Contains("city INSERT Riga", History(5));
+        }
+
+        [Fact]
+        public void UninstallingTracking_DropsTheTrigger_SoChangesAreNoLongerCaptured()
+        {
+            SourceTable table = Install("ID", "Name");
+            new CdcSchemaInstaller(Cs(_shop), Cs(_stage), Cs(_store)).UninstallTableTracking(table.TableSchema, table.TableIdentifier);
+            Assert.False(Customer().IsTracked);
+            Sql(_shop, "INSERT INTO Customer VALUES (9, 'Ivy', 'Oslo', 'a')");
+            Assert.Equal(0, Process());
+        }
+
+        [Fact]
+        public void EachDatabaseIsRecognisedByItsSetup_AndAPlainOneByNone()
+        {
+            Assert.Equal(CdcDatabaseType.TrackedDatabase, CommonHelper.IdentifyDatabaseType(Cs(_shop)));
+            Assert.Equal(CdcDatabaseType.StagingDatabase, CommonHelper.IdentifyDatabaseType(Cs(_stage)));
+            Assert.Equal(CdcDatabaseType.StorageDatabase, CommonHelper.IdentifyDatabaseType(Cs(_store)));
+            Assert.Equal(CdcDatabaseType.None, CommonHelper.IdentifyDatabaseType(Cs("master")));
+            Assert.Throws<SqlException>(() => new CdcDatabaseSetup(Cs(_store)).Setup(CdcDatabaseType.StorageDatabase));
+        }
+
+        [Fact]
+        public void AChangeOfATableMissingFromTheStore_StopsProcessing_AndStaysStaged()
+        {
+            Install("ID", "Name");
+            Sql(_store, "DELETE FROM SourceColumn");
+            Sql(_store, "DELETE FROM SourceTable");
+            Sql(_shop, "INSERT INTO Customer VALUES (4, 'Al', 'Oslo', 'a')");
+            Assert.Throws<MissingInformationException>(() => Process());
+            Assert.Equal(1L, Sql(_stage, "SELECT COUNT(*) FROM ChangeTransaction"));
+        }
+    }
+}
