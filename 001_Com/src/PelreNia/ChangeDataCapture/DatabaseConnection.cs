@@ -401,10 +401,10 @@ namespace Com.PelreNia.ChangeDataCapture
 
       private void uxConnect_Click(object sender, EventArgs e)
       {
-          DialogResult = System.Windows.Forms.DialogResult.OK;
           // This must be set before Close, because DatabaseConnection_FormClosed clears
           // TestedConnection for any other state.
           _contextStatus = UiContextState.Connected;
+          DialogResult = System.Windows.Forms.DialogResult.OK;
 
           SaveConnectionToRegistry();
           Close();
