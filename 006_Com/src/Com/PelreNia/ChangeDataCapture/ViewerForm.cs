@@ -12,7 +12,7 @@ namespace Com.PelreNia.ChangeDataCapture
     internal class ViewerForm : Form
     {
         private readonly ToolStripComboBox uxTable = new ToolStripComboBox();
-        private readonly ToolStripTextBox uxRowId = new ToolStripTextBox();
+        private readonly TextBox uxRowId = new TextBox();
         private readonly ToolStripPictureBox uxBusy = new ToolStripPictureBox();
         private readonly DataGridView uxHistory = new DataGridView();
         private readonly Bitmap _busyImage = new Bitmap(16, 16);
@@ -31,7 +31,8 @@ namespace Com.PelreNia.ChangeDataCapture
             tools.Items.Add(new ToolStripLabel("Table:"));
             tools.Items.Add(uxTable);
             tools.Items.Add(new ToolStripLabel("Row id:"));
-            tools.Items.Add(uxRowId);
+            uxRowId.MinimumSize = new Size(80, 0);
+            tools.Items.Add(new ToolStripControlHost(uxRowId));
             tools.Items.Add(new ToolStripButton("Show history", null, delegate { ShowHistory(); }));
             tools.Items.Add(uxBusy);
             uxHistory.Dock = DockStyle.Fill;
