@@ -59,7 +59,7 @@ CREATE OR REPLACE FUNCTION compat.columnproperty(id integer, col text, property 
 
 CREATE OR REPLACE FUNCTION compat.tsql_type(t text) RETURNS varchar LANGUAGE sql IMMUTABLE AS $$
     SELECT CASE t WHEN 'integer' THEN 'int' WHEN 'boolean' THEN 'bit' WHEN 'character varying' THEN 'nvarchar'
-        WHEN 'text' THEN 'nvarchar' WHEN 'character' THEN 'nchar' WHEN 'timestamp without time zone' THEN 'datetime'
+        WHEN 'text' THEN 'ntext' WHEN 'character' THEN 'nchar' WHEN 'timestamp without time zone' THEN 'datetime'
         WHEN 'numeric' THEN 'decimal' WHEN 'double precision' THEN 'float' WHEN 'uuid' THEN 'uniqueidentifier'
         WHEN 'bytea' THEN 'varbinary' ELSE t END::varchar $$;
 
