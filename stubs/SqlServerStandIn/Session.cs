@@ -369,7 +369,7 @@ namespace SqlServerStandIn
             if (t == "bigint") return Convert.ToInt64(value);
             if (t == "smallint") return Convert.ToInt16(value);
             if (t == "boolean") return Convert.ToBoolean(value);
-            if (t.StartsWith("varchar") || t.StartsWith("char") || (t == "text" && !(value is string) && !(value is ValueType))) return Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture);
+            if (t.StartsWith("varchar") || t.StartsWith("char") || t == "text") return Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture);
             if (t.StartsWith("numeric")) return Convert.ToDecimal(value);
             if (t == "double precision") return Convert.ToDouble(value);
             if (t == "timestamp") return Convert.ToDateTime(value);

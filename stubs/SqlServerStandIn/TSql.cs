@@ -145,10 +145,6 @@ namespace SqlServerStandIn
                 if (up == "END" && caseDepth > 0) { caseDepth--; continue; }
                 if (caseDepth > 0 || !StatementWords.Contains(up)) continue;
                 string prev = t[i - 1].Kind == TokKind.Word ? t[i - 1].Up : t[i - 1].Text;
-                if (first == "BEGIN" || first == "COMMIT" || first == "ROLLBACK")
-                {
-                    if (i == from + 1 && (up != "END")) continue;
-                }
                 if (up == "SELECT")
                 {
                     if (prev == "UNION" || prev == "ALL" || prev == "EXCEPT" || prev == "INTERSECT" || prev == "AS") continue;
@@ -302,7 +298,7 @@ namespace SqlServerStandIn
                         if (k.Kind == TokKind.Word && k.Up == "TOP")
                         {
                             int j = i + 1;
-                            if (t[j].IsOp("(")) { limit = t[j + 1].Kind == TokKind.Var && !paramsAsNames ? t[j + 1].Text : t[j + 1].Text; i = j + 2; }
+                            if (t[j].IsOp("(")) { limit = t[j + 1].Text; i = j + 2; }
                             else { limit = t[j].Text; i = j; }
                             continue;
                         }
