@@ -155,15 +155,7 @@ namespace SqlServerStandIn
             Ctx ctx = new Ctx { Out = w, InProc = true };
             Guarded(w, TdsWriter.DoneProc, () =>
             {
-                Dictionary<string, object> outs;
-                if (proc.Equals("sp_executesql", StringComparison.OrdinalIgnoreCase))
-                {
-                    outs = ExecuteSql((string)ps[0].Value, ps.Count > 1 ? (string)ps[1].Value : null, ps.Skip(2).ToList(), ctx);
-                }
-                else
-                {
-                    outs = CallProc(proc, ps, ctx);
-                }
+                Dictionary<string, object> outs = Call(proc, ps, ctx);
                 w.ReturnStatus(ctx.ReturnStatus);
                 for (int i = 0; i < ps.Count; i++)
                 {
@@ -717,14 +709,19 @@ namespace SqlServerStandIn
                 args.Add(p);
             }
             Ctx inner = new Ctx { Out = ctx.Out, InProc = true };
-            Dictionary<string, object> outs = name[name.Count - 1].Equals("sp_executesql", StringComparison.OrdinalIgnoreCase)
-                ? ExecuteSql((string)args[0].Value, args.Count > 1 ? (string)args[1].Value : null, args.Skip(2).ToList(), inner)
-                : CallProc(name[name.Count - 1], args, inner);
+            Dictionary<string, object> outs = Call(name[name.Count - 1], args, inner);
             for (int i = 0; i < args.Count; i++)
             {
                 if (outVars[i] != null && outs.TryGetValue(args[i].Name, out object val)) Assign(ctx, outVars[i], val);
             }
             if (statusVar != null) Assign(ctx, statusVar, inner.ReturnStatus);
+        }
+
+        /// <summary>Runs sp_executesql or a catalog procedure with the given arguments.</summary>
+        private Dictionary<string, object> Call(string proc, List<RpcParam> args, Ctx ctx)
+        {
+            if (!proc.Equals("sp_executesql", StringComparison.OrdinalIgnoreCase)) return CallProc(proc, args, ctx);
+            return ExecuteSql((string)args[0].Value, args.Count > 1 ? (string)args[1].Value : null, args.Skip(2).ToList(), ctx);
         }
 
         private Dictionary<string, object> ExecuteSql(string stmt, string paramDecl, List<RpcParam> args, Ctx ctx)

@@ -94,13 +94,10 @@ namespace Com.PelreNia.ChangeDataCapture.SchemaInstaller
 
         public void StateChanged()
         {
+            _table.SetAllActivate(Checked);
             foreach (TreeNodeColumn node in Nodes)
             {
-                if (!node.Column.IsDisabled)
-                {
-                    node.Column.ActivateTracking = Checked;
-                    node.Checked = Checked;
-                }
+                node.Checked = node.Column.ActivateTracking;
             }
             UpdateInstallList();
             SetNodeIcon();
