@@ -695,6 +695,7 @@ namespace Com.PelreNia.ChangeDataCapture
             // as it was.
             if (_installSchemaBkgWorker.CancellationPending)
             {
+                e.Cancel = true;
                 return;
             }
 
@@ -741,6 +742,7 @@ namespace Com.PelreNia.ChangeDataCapture
             {
                 if (_installSchemaBkgWorker.CancellationPending)
                 {
+                    e.Cancel = true;
                     return;
                 }
 
@@ -751,6 +753,7 @@ namespace Com.PelreNia.ChangeDataCapture
 
                 if (_installSchemaBkgWorker.CancellationPending)
                 {
+                    e.Cancel = true;
                     return;
                 }
 
@@ -787,6 +790,7 @@ namespace Com.PelreNia.ChangeDataCapture
                         step.InstallStatus = InstallStepStatus.Cancelled;
                         this._installSchemaBkgWorker.ReportProgress(0, new AsyncWorkProgressState(
                             AsyncWorkProgressType.ListViewItemUpdate, step));
+                        e.Cancel = true;
                         return;
                     }
                     catch (Exception ex)
@@ -800,6 +804,7 @@ namespace Com.PelreNia.ChangeDataCapture
 
                     if (_installSchemaBkgWorker.CancellationPending)
                     {
+                        e.Cancel = true;
                         return;
                     }
                 }

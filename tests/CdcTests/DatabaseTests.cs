@@ -9,8 +9,8 @@ namespace CdcTests
 {
     /// <summary>
     /// The database jobs against the SQL Server stand-in (started by .ci/run; its address, login and
-    /// password come from CDC_TEST_SERVER, CDC_TEST_LOGIN and CDC_TEST_PASSWORD). Enlist=false keeps
-    /// the connections out of the TransactionScope, which Mono can't complete.
+    /// password come from CDC_TEST_SERVER, CDC_TEST_LOGIN and CDC_TEST_PASSWORD), with
+    /// the coordinator's stand-in (stubs/System.Transactions) on MONO_PATH.
     /// </summary>
     public class DatabaseTests
     {
@@ -33,14 +33,15 @@ namespace CdcTests
         {
             return "Data Source=" + (Environment.GetEnvironmentVariable("CDC_TEST_SERVER") ?? "127.0.0.1,14330") + ";Initial Catalog=" + db +
                 ";User ID=" + (Environment.GetEnvironmentVariable("CDC_TEST_LOGIN") ?? "sa") +
-                ";Password=" + Environment.GetEnvironmentVariable("CDC_TEST_PASSWORD") + ";Enlist=false";
+                ";Password=" + Environment.GetEnvironmentVariable("CDC_TEST_PASSWORD");
         }
 
-        private static object Sql(string db, string sql)
+        private static object Sql(string db, string sql, params object[] values)
         {
             using (SqlConnection conn = new SqlConnection(Cs(db)))
             using (SqlCommand cmd = new SqlCommand(sql, conn))
             {
+                for (int i = 0; i < values.Length; i++) cmd.Parameters.AddWithValue("@p" + i, values[i]);
                 conn.Open();
                 return cmd.ExecuteScalar();
             }
@@ -122,6 +123,22 @@ namespace CdcTests
             Sql(_shop, "INSERT INTO Customer VALUES (5, 'Dan', 'Riga', 'a')");
             Assert.Equal(1, Process());
             Assert.Contains("city INSERT Riga", History(5));
+        }
+
+        [Fact]
+        public void AnInstallFailingAtItsLastScript_LeavesNoneOfItsObjectsInTheThreeDatabases()
+        {
+            SourceTable table = Customer();
+            table.Columns["ID"].ActivateTracking = true;
+            Sql(_shop, "DROP TABLE Customer");
+            Assert.ThrowsAny<SqlException>(() => new CdcSchemaInstaller(Cs(_shop), Cs(_stage), Cs(_store)).InstallTableTracking(table));
+
+            Assert.Equal(0L, Sql(_store, "SELECT COUNT(*) FROM SourceTable"));
+            foreach (string[] dbObject in new[] { new[] { _store, "ChangedData__" }, new[] { _store, "InsertChangeDataRecord__" },
+                new[] { _stage, "ins__" }, new[] { _stage, "del__" }, new[] { _stage, "IdentifyChangedData__" }, new[] { _shop, "trCDC__" } })
+            {
+                Assert.Equal(DBNull.Value, Sql(dbObject[0], "SELECT OBJECT_ID(@p0)", dbObject[1] + table.TableIdentifier));
+            }
         }
 
         [Fact]
