@@ -157,10 +157,12 @@ namespace System.Transactions
         /// <summary>Commits each connection in turn, or rolls all back; then tells the connections' pool.</summary>
         internal void End(Transaction transaction, bool commit)
         {
+            // A joined scope left without Complete has already doomed the transaction.
+            bool committing = commit && !AbortRequested;
             Exception error = null;
             foreach (SinglePhaseEnlistment enlistment in Enlistments)
             {
-                if (commit && error == null && !AbortRequested)
+                if (committing && error == null)
                 {
                     enlistment.Notification.SinglePhaseCommit(enlistment);
                     if (enlistment.Outcome != TransactionStatus.Committed)
@@ -173,7 +175,7 @@ namespace System.Transactions
                     enlistment.Notification.Rollback(enlistment);
                 }
             }
-            Status = commit && error == null && !AbortRequested ? TransactionStatus.Committed : TransactionStatus.Aborted;
+            Status = committing && error == null ? TransactionStatus.Committed : TransactionStatus.Aborted;
             if (Completed != null)
             {
                 Completed(transaction, new TransactionEventArgs(transaction));
