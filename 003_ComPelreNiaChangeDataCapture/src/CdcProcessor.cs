@@ -151,13 +151,14 @@ namespace Com.PelreNia.ChangeDataCapture {
 		/// <para>Must be called before first call of Process method.</para>
 		/// </summary>
 		private void Initialize() {
-			// Tables must be loaded before columns because columns are keyed by table ID.
+			// Tables must be loaded before columns because columns are keyed by table ID. A retry
+			// after a failed load starts from an empty table dictionary.
+			_monitoredTables.Clear();
 			LoadMonitoredTables();
 			LoadMonitoredColumns();
 
 			// Set only after both loads succeed, so a failed load is retried on the next Process
-			// call; a retry adds to the same table dictionary, and Add throws on a name it already
-			// holds.
+			// call.
 			_isInitialized = true;
 		}
 
@@ -205,7 +206,7 @@ namespace Com.PelreNia.ChangeDataCapture {
 					sqlCmd.CommandType = CommandType.StoredProcedure;
 					sqlCmd.Connection = sqlConnStage;
 					// This value is in seconds, not milliseconds.
-					sqlCmd.CommandTimeout = 60000;
+					sqlCmd.CommandTimeout = 60;
 					sqlCmd.CommandText = "SelectChangeTransactions";
 					sqlCmd.Parameters.Clear();
 					sqlCmd.Parameters.Add(new SqlParameter("@tranCount", _changeTransPerSqlTran));
@@ -520,9 +521,7 @@ namespace Com.PelreNia.ChangeDataCapture {
 				log2TableInsertCommand.CommandText = "InsertChangeDataRecord__" + changedData.TableName;
 
 				log2TableInsertCommand.Parameters.Add(new SqlParameter("@ChangeTransactionId", SqlDbType.BigInt));
-				// SourceRowId is kept as Int64 in the data table, but this parameter is declared
-				// Int; values beyond Int32 will fail on send.
-				log2TableInsertCommand.Parameters.Add(new SqlParameter("@SourceRowId", SqlDbType.Int));
+				log2TableInsertCommand.Parameters.Add(new SqlParameter("@SourceRowId", SqlDbType.BigInt));
 				log2TableInsertCommand.Parameters.Add(new SqlParameter("@SourceColumnId", SqlDbType.Int));
 				log2TableInsertCommand.Parameters.Add(new SqlParameter("@SourceFieldValue", SqlDbType.Variant));
 				try {
@@ -696,11 +695,11 @@ namespace Com.PelreNia.ChangeDataCapture {
 		/// <returns>Bitmask string to be used in query.</returns>
 		private string GetTrackingBitMask(string tableName) {
 			// Loads containers if they are not loaded
-			if(_sourceTableInfo == null) {
+			if(_tableTrackingBitMask == null) {
 				LoadSourceTablesInfo();
-				// Created together with the source info so both caches are present once the first
-				// bitmask is asked for.
-				_tableTrackingBitMask = new Dictionary<string, string>(_sourceTableInfo.Count);
+				// Created only once the source info is loaded, so a failed load is done again on
+				// the next call.
+				_tableTrackingBitMask = new Dictionary<string, string>(_sourceTableInfo.Count, StringComparer.OrdinalIgnoreCase);
 			}
 
 			if(_tableTrackingBitMask.ContainsKey(tableName)) {
@@ -723,7 +722,7 @@ namespace Com.PelreNia.ChangeDataCapture {
 			SourceSchemaFactory sourceFactory = new SourceSchemaFactory(
 				_sqlConnStrCDCtrack, _sqlConnStrCDCstore);
 			sourceFactory.InitializeFactory();
-			_sourceTableInfo = new Dictionary<string, SourceTable>(TBL_LIST_INIT_CAPACITY);
+			_sourceTableInfo = new Dictionary<string, SourceTable>(TBL_LIST_INIT_CAPACITY, StringComparer.OrdinalIgnoreCase);
 			foreach(SourceTable table in sourceFactory.CreateAllSourceTables(true)) {
 				// Only tracked tables are cached, which sends untracked ones to the fixed mask
 				// above.

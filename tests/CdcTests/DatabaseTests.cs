@@ -23,7 +23,7 @@ namespace CdcTests
             _stage = "Stage" + suffix;
             _store = "Store" + suffix;
             foreach (string db in new[] { _shop, _stage, _store }) Sql("master", "CREATE DATABASE " + db);
-            Sql(_shop, "CREATE TABLE Customer (ID int NOT NULL PRIMARY KEY, Name nvarchar(50), City nvarchar(50), Note nvarchar(50))");
+            Sql(_shop, "CREATE TABLE Customer (ID bigint NOT NULL PRIMARY KEY, Name nvarchar(50), City nvarchar(50), Note nvarchar(50))");
             new CdcDatabaseSetup(Cs(_shop)).Setup(CdcDatabaseType.TrackedDatabase);
             new CdcDatabaseSetup(Cs(_stage)).Setup(CdcDatabaseType.StagingDatabase);
             new CdcDatabaseSetup(Cs(_store)).Setup(CdcDatabaseType.StorageDatabase);
@@ -86,14 +86,17 @@ namespace CdcTests
             Assert.Equal(new[] { "id", "name", "city" }, table.GetToActivateColNames());
 
             Sql(_shop, "INSERT INTO Customer VALUES (1, 'Ann', 'Oslo', 'a')");
-            Sql(_shop, "INSERT INTO Customer SELECT 2, 'Bob', 'Rome', 'b' UNION ALL SELECT 3, 'Cid', 'Bern', 'c'");
+            Sql(_shop, "INSERT INTO Customer SELECT 2, 'Bob', 'Rome', 'b' UNION ALL SELECT 3, 'Cid', 'Bern', 'c' UNION ALL SELECT 3000000000, 'Zoe', 'Lima', 'z'");
             Sql(_shop, "UPDATE Customer SET City = 'Paris' WHERE ID IN (2, 3)");
             Assert.Equal(3L, Sql(_stage, "SELECT COUNT(*) FROM ChangeTransaction"));
+            // The table's name in stage may differ in case from its identifier: its mask is the same.
+            Sql(_stage, "UPDATE ChangeTransaction SET TableName = UPPER(TableName)");
 
             Assert.Equal(3, Process());
             Assert.Equal(0L, Sql(_stage, "SELECT COUNT(*) FROM ChangeTransaction"));
             Assert.Equal(new[] { "id INSERT 2", "name INSERT Bob", "city INSERT Rome", "city UPDATE Paris" }, History(2));
             Assert.Equal(new[] { "id INSERT 1", "name INSERT Ann", "city INSERT Oslo" }, History(1));
+            Assert.Equal(new[] { "id INSERT 3000000000", "name INSERT Zoe", "city INSERT Lima" }, History(3000000000));
             Assert.Empty(History(42));
             Assert.Equal("0x07", Sql(_store, "SELECT MAX(TrackingMask) FROM ChangeTransaction"));
             Assert.Equal(0, Process());
@@ -139,6 +142,21 @@ namespace CdcTests
             {
                 Assert.Equal(DBNull.Value, Sql(dbObject[0], "SELECT OBJECT_ID(@p0)", dbObject[1] + table.TableIdentifier));
             }
+        }
+
+        [Fact]
+        public void AFailedLoadOfTheStoreColumns_IsDoneAgainByTheNextProcess()
+        {
+            Install("ID", "Name");
+            Sql(_shop, "INSERT INTO Customer VALUES (4, 'Al', 'Oslo', 'a')");
+            string selectColumns = (string)Sql(_store, "SELECT text FROM syscomments WHERE id = OBJECT_ID('SelectSourceCoulumns')");
+            Sql(_store, "DROP PROCEDURE SelectSourceCoulumns");
+            CdcProcessor processor = new CdcProcessor(Cs(_stage), Cs(_store), Cs(_shop));
+            Assert.Throws<CdcProcessorException>(() => processor.Process());
+
+            Sql(_store, selectColumns);
+            Assert.Equal(1, processor.Process());
+            Assert.Equal(new[] { "id INSERT 4", "name INSERT Al" }, History(4));
         }
 
         [Fact]
