@@ -219,6 +219,9 @@ namespace Com.PelreNia.ChangeDataCapture
         {
             lock (_lockObject)
             {
+                // A run that waited on the lock while the service paused or stopped neither
+                // processes nor re-arms the timer.
+                if (_stopServiceRequested) return;
                 try
                 {
                     //pause timer

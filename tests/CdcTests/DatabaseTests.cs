@@ -2,6 +2,8 @@ using System;
 using System.Data;
 using System.Data.SqlClient;
 using System.Linq;
+using System.Reflection;
+using System.Threading;
 using Com.PelreNia.ChangeDataCapture;
 using Xunit;
 
@@ -10,7 +12,7 @@ namespace CdcTests
     /// <summary>
     /// The database jobs against the SQL Server stand-in (started by .ci/run; its address, login and
     /// password come from CDC_TEST_SERVER, CDC_TEST_LOGIN and CDC_TEST_PASSWORD), with
-    /// the coordinator's stand-in (stubs/System.Transactions) on MONO_PATH.
+    /// the coordinator's and the service host's stand-ins (stubs/System.Transactions, stubs/System.ServiceProcess) on MONO_PATH.
     /// </summary>
     public class DatabaseTests
     {
@@ -157,6 +159,40 @@ namespace CdcTests
             Sql(_store, selectColumns);
             Assert.Equal(1, processor.Process());
             Assert.Equal(new[] { "id INSERT 4", "name INSERT Al" }, History(4));
+        }
+
+        /// <summary>The agent, paused and stopped as its service host does it.</summary>
+        private class Agent : CdcProcessorService
+        {
+            public void Pause() { OnPause(); }
+            public void Stop() { OnStop(); }
+            public object Field(string name) { return typeof(CdcProcessorService).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(this); }
+            public void Field(string name, object value) { typeof(CdcProcessorService).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(this, value); }
+        }
+
+        [Fact]
+        public void ATimerRunQueuedBehindAPauseOrAStop_ProcessesNothing_AndEndsWithoutError()
+        {
+            Install("ID", "Name");
+            Sql(_shop, "INSERT INTO Customer VALUES (6, 'Flo', 'Oslo', 'a')");
+            Agent agent = new Agent();
+            agent.Field("_cdcWorker", new CdcProcessor(Cs(_stage), Cs(_store), Cs(_shop)));
+            agent.Field("_cdcWorkerTimer", new Timer(state => { }));
+            MethodInfo timerCallback = typeof(CdcProcessorService).GetMethod("ExecuteProcessing", BindingFlags.NonPublic | BindingFlags.Instance);
+            foreach (Action control in new Action[] { agent.Pause, agent.Stop })
+            {
+                Exception error = null;
+                Thread run = new Thread(() => { try { timerCallback.Invoke(agent, new object[] { null }); } catch (Exception ex) { error = ex; } });
+                lock (agent.Field("_lockObject"))
+                {
+                    run.Start();
+                    while (run.ThreadState != ThreadState.WaitSleepJoin) Thread.Sleep(10);
+                    control();
+                }
+                run.Join();
+                Assert.Null(error);
+                Assert.Equal(1L, Sql(_stage, "SELECT COUNT(*) FROM ChangeTransaction"));
+            }
         }
 
         [Fact]
