@@ -690,6 +690,12 @@ namespace Com.PelreNia.ChangeDataCapture
 
     public class SourceTable
     {
+        /// <summary>
+        /// Types whose length is always given: a number, or -1 for max.
+        /// </summary>
+        private static readonly ICollection<string> VariableLengthTypes =
+            new HashSet<string>(new[] { "varchar", "nvarchar", "varbinary" }, StringComparer.OrdinalIgnoreCase);
+
         private string _tableSchema;
         private string _tableName;
         private bool _isTracked;
@@ -912,11 +918,15 @@ namespace Com.PelreNia.ChangeDataCapture
             {
                 if (col.ActivateTracking && !col.IsDisabled)
                 {
-                    // A MaxLength of 0 or less gives the bare type name. The value -1 is never
-                    // rendered as max here.
+                    // A MaxLength of 0 gives the bare type name, but for the variable-length types,
+                    // which always have a length, it stands for -1 (max).
                     if (col.MaxLength > 0)
                     {
                         sourceColumnTypes.Add(col.DataType+"("+col.MaxLength+")");
+                    }
+                    else if (VariableLengthTypes.Contains(col.DataType))
+                    {
+                        sourceColumnTypes.Add(col.DataType + "(max)");
                     }
                     else
                     {

@@ -19,8 +19,6 @@ namespace Com.PelreNia.ChangeDataCapture
 
         /// <summary>
         /// Uses the column ID when OBJECT_ID resolves, falling back to ORDINAL_POSITION otherwise.
-        /// The join is on table name only, so same-named tables in different schemas also pair each
-        /// other's columns.
         /// </summary>
         private const string SQL_SELECT_TABLE_SCHEMA = @"
             SELECT 
@@ -32,7 +30,7 @@ namespace Com.PelreNia.ChangeDataCapture
                 ,C.CHARACTER_MAXIMUM_LENGTH
             FROM 
                 INFORMATION_SCHEMA.TABLES T 
-                INNER JOIN INFORMATION_SCHEMA.COLUMNS C ON T.TABLE_NAME=C.TABLE_NAME
+                INNER JOIN INFORMATION_SCHEMA.COLUMNS C ON T.TABLE_SCHEMA=C.TABLE_SCHEMA AND T.TABLE_NAME=C.TABLE_NAME
             WHERE 
                 T.TABLE_TYPE='BASE TABLE' AND C.TABLE_NAME NOT LIKE '#%'
             ORDER BY 
@@ -55,7 +53,7 @@ namespace Com.PelreNia.ChangeDataCapture
                 INNER JOIN sys.objects SYSO2 ON SYSO2.object_id=SYSO1.parent_object_id
                 INNER JOIN sys.schemas SYSS ON SYSO2.schema_id = syss.schema_id
             WHERE 
-                SYSO1.type='TR' and SYSO1.name like '{triggerPrefix}%'
+                SYSO1.type='TR' and SYSO1.name like '{triggerPrefix}%' ESCAPE '\'
             ORDER BY 
                 SYSS.name,
                 SYSO2.name, 
@@ -75,7 +73,7 @@ namespace Com.PelreNia.ChangeDataCapture
                 INNER JOIN sysobjects SYSO2 ON SYSO2.ID=SYSO1.parent_obj
                 INNER JOIN sysusers SYSU ON SYSU.UID=SYSO2.UID
             WHERE 
-                SYSO1.type='TR' and SYSO1.name like '{triggerPrefix}%'
+                SYSO1.type='TR' and SYSO1.name like '{triggerPrefix}%' ESCAPE '\'
             ORDER BY
                 SYSU.NAME,
                 SYSO2.name, 
@@ -101,8 +99,8 @@ namespace Com.PelreNia.ChangeDataCapture
                     ,TC.CONSTRAINT_TYPE
                 FROM 
                     INFORMATION_SCHEMA.TABLES T
-                    INNER JOIN INFORMATION_SCHEMA.TABLE_CONSTRAINTS TC ON T.TABLE_NAME=TC.TABLE_NAME
-                    INNER JOIN INFORMATION_SCHEMA.CONSTRAINT_COLUMN_USAGE CCU ON TC.CONSTRAINT_NAME=CCU.CONSTRAINT_NAME
+                    INNER JOIN INFORMATION_SCHEMA.TABLE_CONSTRAINTS TC ON T.TABLE_SCHEMA=TC.TABLE_SCHEMA AND T.TABLE_NAME=TC.TABLE_NAME
+                    INNER JOIN INFORMATION_SCHEMA.CONSTRAINT_COLUMN_USAGE CCU ON TC.TABLE_SCHEMA=CCU.TABLE_SCHEMA AND TC.CONSTRAINT_NAME=CCU.CONSTRAINT_NAME
                 WHERE 
                     TC.CONSTRAINT_TYPE IN ('PRIMARY KEY','UNIQUE')
                     AND T.TABLE_TYPE='BASE TABLE'
@@ -110,7 +108,7 @@ namespace Com.PelreNia.ChangeDataCapture
                     T.TABLE_SCHEMA, T.TABLE_NAME, TC.CONSTRAINT_NAME, TC.CONSTRAINT_TYPE
                 HAVING
                     COUNT(*) = 1
-                ) A INNER JOIN INFORMATION_SCHEMA.CONSTRAINT_COLUMN_USAGE B ON A.CONSTRAINT_NAME=B.CONSTRAINT_NAME
+                ) A INNER JOIN INFORMATION_SCHEMA.CONSTRAINT_COLUMN_USAGE B ON A.TABLE_SCHEMA=B.TABLE_SCHEMA AND A.CONSTRAINT_NAME=B.CONSTRAINT_NAME
             ORDER BY 
                 A.TABLE_NAME
                 ,A.CONSTRAINT_TYPE";
@@ -206,9 +204,10 @@ namespace Com.PelreNia.ChangeDataCapture
                             connSrc.Open();
                             adapter.Fill(_srcTableCol);
                             // The trigger-name prefix is substituted in before the query runs,
-                            // because the LIKE pattern is held in the constant as a placeholder.
+                            // because the LIKE pattern is held in the constant as a placeholder;
+                            // its underscores are escaped, so they are no wildcards.
                             cmd.CommandText = (_serverVersion == SqlServerVersion.SqlServer2000 ? SQL_SELECT_TRACKED_TABLES_V8 : SQL_SELECT_TRACKED_TABLES_V9)
-                                    .Replace(PLACE_HOLDER_TRIGGER_PREFIX, TRIGGER_PREFIX);
+                                    .Replace(PLACE_HOLDER_TRIGGER_PREFIX, TRIGGER_PREFIX.Replace("_", "\\_"));
                             // One adapter is reused for all three result sets. Only the command
                             // text changes between fills.
                             adapter.Fill(_srcTrackedTable);

@@ -181,6 +181,11 @@ namespace CdcTests
             Assert.StartsWith("Stage ID", identify);
             Assert.True(identify.IndexOf("[isChanged__Name]") < identify.IndexOf("[del__ID]") && identify.IndexOf("[del__Name]") < identify.IndexOf("[ins__ID]"));
 
+            SourceTable table = Table(false);
+            // nvarchar(max) reports the length -1, which leaves MaxLength at 0.
+            table.AddColumn(new SourceColumn("Note", "nvarchar", 4));
+            table.SetAllActivate(true);
+            Assert.Equal(new[] { "int", "nvarchar(50)", "money", "nvarchar(max)" }, table.GetToActivateColTypes());
             string stage = installer.BuildInsertedOrDeletedStageTableSql("dbo$Product", new[] { "Name" }, new[] { "nvarchar(50)" }, "{dbName}.{tableIdentifier}{columnsList}");
             Assert.Equal("Stage.dbo$Product    ,[Name] nvarchar(50)" + Environment.NewLine, stage);
             Assert.Equal("Store.dbo$Product", installer.BuildChangedDataTableSql("dbo$Product", "{dbName}.{tableIdentifier}"));
