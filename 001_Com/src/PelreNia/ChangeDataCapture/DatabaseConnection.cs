@@ -37,6 +37,7 @@ namespace Com.PelreNia.ChangeDataCapture
       }
 
       private object _sqlTestRequestId = 0;
+      private readonly object _sqlTestRequestLock = new object();
 
       public DatabaseConnection()
       {
@@ -129,11 +130,11 @@ namespace Com.PelreNia.ChangeDataCapture
           uxDatabaseName.Items.Clear();
           EnableDisableUIControls();
 
-          _sqlConnTesterThread = new Thread(new ThreadStart(TestSqlConnection));
-          // The background thread reads _connectionBuilder as its input, so it must be assigned
-          // before Start.
+          _sqlConnTesterThread = new Thread(new ParameterizedThreadStart(TestSqlConnection));
+          // The background thread gets the builder as its argument, so a Cancel that clears
+          // _connectionBuilder does not reach it.
           _connectionBuilder = BuildConnection();
-          _sqlConnTesterThread.Start();
+          _sqlConnTesterThread.Start(_connectionBuilder);
       }
 
 
@@ -144,7 +145,7 @@ namespace Com.PelreNia.ChangeDataCapture
       /// Any exception thrown while opening the connection becomes the test result and is reported
       /// on UI thread by method FinishAsyncSqlConnTest.
       /// </summary>
-      private void TestSqlConnection()
+      private void TestSqlConnection(object connectionBuilder)
       {
           int reqId;
 
@@ -152,7 +153,7 @@ namespace Com.PelreNia.ChangeDataCapture
           // still the latest, so a Cancel that bumps the counter makes a running test's result be
           // dropped. For example, the test takes 1, Cancel sets 2, and the result tagged 1 is
           // ignored.
-          lock (_sqlTestRequestId)
+          lock (_sqlTestRequestLock)
           {
               reqId = (int)_sqlTestRequestId + 1;
               _sqlTestRequestId = reqId;
@@ -160,7 +161,7 @@ namespace Com.PelreNia.ChangeDataCapture
 
           // The result is either this builder on success or the exception on failure.
           // FinishAsyncSqlConnTest tells them apart by type.
-          object testResult = _connectionBuilder;
+          object testResult = connectionBuilder;
           SqlConnection connection = new SqlConnection(((SqlConnectionStringBuilder) testResult).ConnectionString);
 
           try
@@ -192,7 +193,7 @@ namespace Com.PelreNia.ChangeDataCapture
       /// </summary>
       private void FinishAsyncSqlConnTest(int reqId, object result)
       {
-          lock (_sqlTestRequestId)
+          lock (_sqlTestRequestLock)
           {
               // A stale result from a cancelled or superseded test is discarded without touching
               // the state or the controls.
@@ -207,8 +208,17 @@ namespace Com.PelreNia.ChangeDataCapture
                   // database fires uxDatabaseName_SelectedIndexChanged, which writes
                   // InitialCatalog into this builder.
                   _connectionBuilder = (SqlConnectionStringBuilder)result;
-                  PopulateDatabaseasList();
-                  _contextStatus = UiContextState.Tested;   // final state enables Connect button
+                  try
+                  {
+                      PopulateDatabaseasList();
+                      _contextStatus = UiContextState.Tested;   // final state enables Connect button
+                  }
+                  catch (SqlException ex)   // the databases could not be listed: the test failed
+                  {
+                      result = ex;
+                      _connectionBuilder = null;
+                      _contextStatus = UiContextState.NotTested;
+                  }
               }
               else
               {
@@ -372,7 +382,7 @@ namespace Com.PelreNia.ChangeDataCapture
           // closes it.
           if (_contextStatus == UiContextState.Testing)     // in progress, invalidate and disable controls
           {
-              lock (_sqlTestRequestId)
+              lock (_sqlTestRequestLock)
               {
                   _sqlTestRequestId = (int)_sqlTestRequestId + 1;
               }
