@@ -919,7 +919,8 @@ namespace Com.PelreNia.ChangeDataCapture
                 if (col.ActivateTracking && !col.IsDisabled)
                 {
                     // A MaxLength of 0 gives the bare type name, but for the variable-length types,
-                    // which always have a length, it stands for -1 (max).
+                    // which always have a length, it stands for -1 (max), and decimal and numeric
+                    // take their precision and scale.
                     if (col.MaxLength > 0)
                     {
                         sourceColumnTypes.Add(col.DataType+"("+col.MaxLength+")");
@@ -927,6 +928,10 @@ namespace Com.PelreNia.ChangeDataCapture
                     else if (VariableLengthTypes.Contains(col.DataType))
                     {
                         sourceColumnTypes.Add(col.DataType + "(max)");
+                    }
+                    else if (col.NumericPrecision > 0)
+                    {
+                        sourceColumnTypes.Add(col.DataType + "(" + col.NumericPrecision + "," + col.NumericScale + ")");
                     }
                     else
                     {

@@ -28,6 +28,8 @@ namespace Com.PelreNia.ChangeDataCapture
                 ,ISNULL(COLUMNPROPERTY(OBJECT_ID(T.TABLE_SCHEMA + '.' + T.TABLE_NAME), C.COLUMN_NAME, 'ColumnID'), C.ORDINAL_POSITION) ORDINAL_POSITION
                 ,C.DATA_TYPE
                 ,C.CHARACTER_MAXIMUM_LENGTH
+                ,C.NUMERIC_PRECISION
+                ,C.NUMERIC_SCALE
             FROM 
                 INFORMATION_SCHEMA.TABLES T 
                 INNER JOIN INFORMATION_SCHEMA.COLUMNS C ON T.TABLE_SCHEMA=C.TABLE_SCHEMA AND T.TABLE_NAME=C.TABLE_NAME
@@ -339,6 +341,13 @@ namespace Com.PelreNia.ChangeDataCapture
                 {
                     srcCol.MaxLength = (int)row["CHARACTER_MAXIMUM_LENGTH"];
                 }
+                // Decimal and numeric columns keep their precision and scale.
+                if ((srcCol.DataType.Equals("decimal", StringComparison.OrdinalIgnoreCase) || srcCol.DataType.Equals("numeric", StringComparison.OrdinalIgnoreCase))
+                    && !row.IsNull("NUMERIC_PRECISION"))
+                {
+                    srcCol.NumericPrecision = Convert.ToInt32(row["NUMERIC_PRECISION"]);
+                    srcCol.NumericScale = Convert.ToInt32(row["NUMERIC_SCALE"]);
+                }
                 // Columns absent from the store keep ordinal 0, and reading
                 // StoreSourceColumnOrdinal then throws.
                 if (bstoreSrcColOrd && columnOrdinalDict.ContainsKey(fieldName))
@@ -536,6 +545,16 @@ namespace Com.PelreNia.ChangeDataCapture
         {
             get { return _isDisabled; }
         }
+
+        /// <summary>
+        /// Gets or sets the precision of a decimal or numeric column; 0 for other types.
+        /// </summary>
+        public int NumericPrecision { get; set; }
+
+        /// <summary>
+        /// Gets or sets the scale of a decimal or numeric column.
+        /// </summary>
+        public int NumericScale { get; set; }
 
         public int StoreSourceColumnOrdinal
         {

@@ -88,7 +88,8 @@ CREATE OR REPLACE VIEW compat.is_columns AS
     SELECT table_schema::varchar(128) AS table_catalog, 'dbo'::varchar(128) AS table_schema, table_name::varchar(128) AS table_name,
         column_name::varchar(128) AS column_name, ordinal_position::integer AS ordinal_position, column_default::varchar(4000) AS column_default,
         (CASE is_nullable WHEN 'YES' THEN 'YES' ELSE 'NO' END)::varchar(3) AS is_nullable, compat.tsql_type(data_type) AS data_type,
-        (CASE WHEN data_type IN ('text', 'bytea') THEN -1 ELSE character_maximum_length END)::integer AS character_maximum_length
+        (CASE WHEN data_type IN ('text', 'bytea') THEN -1 ELSE character_maximum_length END)::integer AS character_maximum_length,
+        numeric_precision::integer AS numeric_precision, numeric_scale::integer AS numeric_scale
     FROM information_schema.columns WHERE table_schema = current_schema();
 
 CREATE OR REPLACE VIEW compat.is_table_constraints AS

@@ -193,7 +193,7 @@ namespace SqlServerStandIn
                 case "varbinary": case "binary": case "image": case "timestamp": case "rowversion": return "bytea";
                 case "money": return "numeric(19,4)";
                 case "float": return "double precision";
-                case "decimal": case "numeric": return size == null ? "numeric" : "numeric(" + size + ")";
+                case "decimal": case "numeric": return "numeric(" + (size ?? "18,0") + ")";
                 default: return size == null ? tsqlType : tsqlType + "(" + size + ")";
             }
         }

@@ -25,7 +25,7 @@ namespace CdcTests
             _stage = "Stage" + suffix;
             _store = "Store" + suffix;
             foreach (string db in new[] { _shop, _stage, _store }) Sql("master", "CREATE DATABASE " + db);
-            Sql(_shop, "CREATE TABLE Customer (ID bigint NOT NULL PRIMARY KEY, Name nvarchar(50), City nvarchar(50), Note nvarchar(50))");
+            Sql(_shop, "CREATE TABLE Customer (ID bigint NOT NULL PRIMARY KEY, Name nvarchar(50), City nvarchar(50), Note decimal(10,2))");
             new CdcDatabaseSetup(Cs(_shop)).Setup(CdcDatabaseType.TrackedDatabase);
             new CdcDatabaseSetup(Cs(_stage)).Setup(CdcDatabaseType.StagingDatabase);
             new CdcDatabaseSetup(Cs(_store)).Setup(CdcDatabaseType.StorageDatabase);
@@ -87,8 +87,8 @@ namespace CdcTests
             Assert.True(table.IsTracked);
             Assert.Equal(new[] { "id", "name", "city" }, table.GetToActivateColNames());
 
-            Sql(_shop, "INSERT INTO Customer VALUES (1, 'Ann', 'Oslo', 'a')");
-            Sql(_shop, "INSERT INTO Customer SELECT 2, 'Bob', 'Rome', 'b' UNION ALL SELECT 3, 'Cid', 'Bern', 'c' UNION ALL SELECT 3000000000, 'Zoe', 'Lima', 'z'");
+            Sql(_shop, "INSERT INTO Customer VALUES (1, 'Ann', 'Oslo', 1)");
+            Sql(_shop, "INSERT INTO Customer SELECT 2, 'Bob', 'Rome', 2 UNION ALL SELECT 3, 'Cid', 'Bern', 3 UNION ALL SELECT 3000000000, 'Zoe', 'Lima', 4");
             Sql(_shop, "UPDATE Customer SET City = 'Paris' WHERE ID IN (2, 3)");
             Assert.Equal(3L, Sql(_stage, "SELECT COUNT(*) FROM ChangeTransaction"));
             // The table's name in stage may differ in case from its identifier: its mask is the same.
@@ -108,8 +108,8 @@ namespace CdcTests
         public void ADelete_StoresTheOldValues_AndAnUpdateOfUntrackedColumnsStoresNone()
         {
             Install("ID", "Name");
-            Sql(_shop, "INSERT INTO Customer VALUES (7, 'Eve', 'Kyiv', 'a')");
-            Sql(_shop, "UPDATE Customer SET Note = 'b', City = 'Lviv' WHERE ID = 7");
+            Sql(_shop, "INSERT INTO Customer VALUES (7, 'Eve', 'Kyiv', 1)");
+            Sql(_shop, "UPDATE Customer SET Note = 2, City = 'Lviv' WHERE ID = 7");
             Sql(_shop, "DELETE FROM Customer WHERE ID = 7");
             Assert.Equal(3, Process());
             Assert.Equal(new[] { "id INSERT 7", "name INSERT Eve", "id DELETE 7", "name DELETE Eve" }, History(7));
@@ -120,14 +120,15 @@ namespace CdcTests
         public void InstallingATrackedTableAgain_KeepsItsStoreRows_AndTracksTheNewColumns()
         {
             Install("ID", "Name");
-            SourceTable table = Install("ID", "Name", "City");
-            Assert.Equal(new[] { "id", "name", "city" }, table.GetToActivateColNames());
+            SourceTable table = Install("ID", "Name", "City", "Note");
+            Assert.Equal(new[] { "id", "name", "city", "note" }, table.GetToActivateColNames());
             Assert.Equal(1L, Sql(_store, "SELECT COUNT(*) FROM SourceTable"));
             Assert.Equal("name,city", Sql(_store, "SELECT MAX(CASE OrdinalPosition WHEN 2 THEN Name END) + ',' + MAX(CASE OrdinalPosition WHEN 3 THEN Name END) FROM SourceColumn"));
 
-            Sql(_shop, "INSERT INTO Customer VALUES (5, 'Dan', 'Riga', 'a')");
+            Sql(_shop, "INSERT INTO Customer VALUES (5, 'Dan', 'Riga', 12.34)");
             Assert.Equal(1, Process());
             Assert.Contains("city INSERT Riga", History(5));
+            Assert.Contains("note INSERT 12.34", History(5));
         }
 
         [Fact]
@@ -150,7 +151,7 @@ namespace CdcTests
         public void AFailedLoadOfTheStoreColumns_IsDoneAgainByTheNextProcess()
         {
             Install("ID", "Name");
-            Sql(_shop, "INSERT INTO Customer VALUES (4, 'Al', 'Oslo', 'a')");
+            Sql(_shop, "INSERT INTO Customer VALUES (4, 'Al', 'Oslo', 1)");
             string selectColumns = (string)Sql(_store, "SELECT text FROM syscomments WHERE id = OBJECT_ID('SelectSourceCoulumns')");
             Sql(_store, "DROP PROCEDURE SelectSourceCoulumns");
             CdcProcessor processor = new CdcProcessor(Cs(_stage), Cs(_store), Cs(_shop));
@@ -174,7 +175,7 @@ namespace CdcTests
         public void ATimerRunQueuedBehindAPauseOrAStop_ProcessesNothing_AndEndsWithoutError()
         {
             Install("ID", "Name");
-            Sql(_shop, "INSERT INTO Customer VALUES (6, 'Flo', 'Oslo', 'a')");
+            Sql(_shop, "INSERT INTO Customer VALUES (6, 'Flo', 'Oslo', 1)");
             Agent agent = new Agent();
             agent.Field("_cdcWorker", new CdcProcessor(Cs(_stage), Cs(_store), Cs(_shop)));
             agent.Field("_cdcWorkerTimer", new Timer(state => { }));
@@ -201,7 +202,7 @@ namespace CdcTests
             SourceTable table = Install("ID", "Name");
             new CdcSchemaInstaller(Cs(_shop), Cs(_stage), Cs(_store)).UninstallTableTracking(table.TableSchema, table.TableIdentifier);
             Assert.False(Customer().IsTracked);
-            Sql(_shop, "INSERT INTO Customer VALUES (9, 'Ivy', 'Oslo', 'a')");
+            Sql(_shop, "INSERT INTO Customer VALUES (9, 'Ivy', 'Oslo', 1)");
             Assert.Equal(0, Process());
         }
 
@@ -221,7 +222,7 @@ namespace CdcTests
             Install("ID", "Name");
             Sql(_store, "DELETE FROM SourceColumn");
             Sql(_store, "DELETE FROM SourceTable");
-            Sql(_shop, "INSERT INTO Customer VALUES (4, 'Al', 'Oslo', 'a')");
+            Sql(_shop, "INSERT INTO Customer VALUES (4, 'Al', 'Oslo', 1)");
             Assert.Throws<MissingInformationException>(() => Process());
             Assert.Equal(1L, Sql(_stage, "SELECT COUNT(*) FROM ChangeTransaction"));
         }
