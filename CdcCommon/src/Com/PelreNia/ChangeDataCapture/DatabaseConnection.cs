@@ -36,7 +36,7 @@ namespace Com.PelreNia.ChangeDataCapture
           get { return _connectionBuilder; }
       }
 
-      private object _sqlTestRequestId = 0;
+      private int _sqlTestRequestId = 0;
       private readonly object _sqlTestRequestLock = new object();
 
       public DatabaseConnection()
@@ -155,7 +155,7 @@ namespace Com.PelreNia.ChangeDataCapture
           // ignored.
           lock (_sqlTestRequestLock)
           {
-              reqId = (int)_sqlTestRequestId + 1;
+              reqId = _sqlTestRequestId + 1;
               _sqlTestRequestId = reqId;
           }
 
@@ -197,20 +197,20 @@ namespace Com.PelreNia.ChangeDataCapture
           {
               // A stale result from a cancelled or superseded test is discarded without touching
               // the state or the controls.
-              if (reqId != (int)_sqlTestRequestId)
+              if (reqId != _sqlTestRequestId)
               {
                   return;
               }
 
               if (result is SqlConnectionStringBuilder)
               {
-                  // This must be set before PopulateDatabaseasList, because selecting the default
+                  // This must be set before PopulateDatabaseList, because selecting the default
                   // database fires uxDatabaseName_SelectedIndexChanged, which writes
                   // InitialCatalog into this builder.
                   _connectionBuilder = (SqlConnectionStringBuilder)result;
                   try
                   {
-                      PopulateDatabaseasList();
+                      PopulateDatabaseList();
                       _contextStatus = UiContextState.Tested;   // final state enables Connect button
                   }
                   catch (SqlException ex)   // the databases could not be listed: the test failed
@@ -242,7 +242,7 @@ namespace Com.PelreNia.ChangeDataCapture
       /// Connection to an available database has been established, list all available databases
       /// and select the database last used on the server as default selection.
       /// </summary>
-      private void PopulateDatabaseasList()
+      private void PopulateDatabaseList()
       {
           string defaultDb = "";
 
@@ -336,7 +336,7 @@ namespace Com.PelreNia.ChangeDataCapture
                   uxPassword.Enabled = true;
               }
 
-              uxDatabaseName.Enabled = false;;
+              uxDatabaseName.Enabled = false;
               uxConnect.Enabled = false;
               uxCancel.Enabled = true;
               uxTestConnection.Enabled = true;
@@ -384,7 +384,7 @@ namespace Com.PelreNia.ChangeDataCapture
           {
               lock (_sqlTestRequestLock)
               {
-                  _sqlTestRequestId = (int)_sqlTestRequestId + 1;
+                  _sqlTestRequestId = _sqlTestRequestId + 1;
               }
 
               _contextStatus = UiContextState.NotTested;
