@@ -53,7 +53,7 @@ namespace Com.PelreNia.ChangeDataCapture
             this.uxStorageConnInfo = new System.Windows.Forms.Label();
             this.uxStagingConnInfo = new System.Windows.Forms.Label();
             this.uxTrackedConnInfo = new System.Windows.Forms.Label();
-            this.uxInstalationProgressGroup = new System.Windows.Forms.GroupBox();
+            this.uxInstallationProgressGroup = new System.Windows.Forms.GroupBox();
             this.uxInstallStop = new System.Windows.Forms.Button();
             this.uxInstall = new System.Windows.Forms.Button();
             this.uxInstallationProgressInfoGroup = new System.Windows.Forms.GroupBox();
@@ -74,7 +74,7 @@ namespace Com.PelreNia.ChangeDataCapture
             ((System.ComponentModel.ISupportInitialize)(this.uxMainStatusPicture)).BeginInit();
             this.uxDbConnectionGroup.SuspendLayout();
             ((System.ComponentModel.ISupportInitialize)(this.uxAgentServiceStatusIcon)).BeginInit();
-            this.uxInstalationProgressGroup.SuspendLayout();
+            this.uxInstallationProgressGroup.SuspendLayout();
             this.uxInstallationProgressInfoGroup.SuspendLayout();
             this.SuspendLayout();
             // 
@@ -161,7 +161,7 @@ namespace Com.PelreNia.ChangeDataCapture
             // uxMainSplitContainer.Panel2
             // 
             this.uxMainSplitContainer.Panel2.Controls.Add(this.uxDbConnectionGroup);
-            this.uxMainSplitContainer.Panel2.Controls.Add(this.uxInstalationProgressGroup);
+            this.uxMainSplitContainer.Panel2.Controls.Add(this.uxInstallationProgressGroup);
             this.uxMainSplitContainer.Size = new System.Drawing.Size(692, 521);
             this.uxMainSplitContainer.SplitterDistance = 252;
             this.uxMainSplitContainer.SplitterWidth = 5;
@@ -432,7 +432,7 @@ namespace Com.PelreNia.ChangeDataCapture
             this.uxConnectStorageDb.TabIndex = 2;
             this.uxConnectStorageDb.Text = "Connect ...";
             this.uxConnectStorageDb.UseVisualStyleBackColor = true;
-            this.uxConnectStorageDb.Click += new System.EventHandler(this.uxStorageDb_Click);
+            this.uxConnectStorageDb.Click += new System.EventHandler(this.uxConnectStorageDb_Click);
             // 
             // uxConnectStagingDb
             // 
@@ -506,21 +506,21 @@ namespace Com.PelreNia.ChangeDataCapture
             this.uxTrackedConnInfo.TabIndex = 6;
             this.uxTrackedConnInfo.Text = "uxTrackedConnInfo";
             // 
-            // uxInstalationProgressGroup
+            // uxInstallationProgressGroup
             // 
-            this.uxInstalationProgressGroup.Anchor = ((System.Windows.Forms.AnchorStyles)((((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Bottom) 
+            this.uxInstallationProgressGroup.Anchor = ((System.Windows.Forms.AnchorStyles)((((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Bottom) 
             | System.Windows.Forms.AnchorStyles.Left) 
             | System.Windows.Forms.AnchorStyles.Right)));
-            this.uxInstalationProgressGroup.Controls.Add(this.uxInstallStop);
-            this.uxInstalationProgressGroup.Controls.Add(this.uxInstall);
-            this.uxInstalationProgressGroup.Controls.Add(this.uxInstallationProgressInfoGroup);
-            this.uxInstalationProgressGroup.Controls.Add(this.uxInstallationList);
-            this.uxInstalationProgressGroup.Location = new System.Drawing.Point(3, 155);
-            this.uxInstalationProgressGroup.Name = "uxInstalationProgressGroup";
-            this.uxInstalationProgressGroup.Size = new System.Drawing.Size(429, 363);
-            this.uxInstalationProgressGroup.TabIndex = 2;
-            this.uxInstalationProgressGroup.TabStop = false;
-            this.uxInstalationProgressGroup.Text = "Installation Progress";
+            this.uxInstallationProgressGroup.Controls.Add(this.uxInstallStop);
+            this.uxInstallationProgressGroup.Controls.Add(this.uxInstall);
+            this.uxInstallationProgressGroup.Controls.Add(this.uxInstallationProgressInfoGroup);
+            this.uxInstallationProgressGroup.Controls.Add(this.uxInstallationList);
+            this.uxInstallationProgressGroup.Location = new System.Drawing.Point(3, 155);
+            this.uxInstallationProgressGroup.Name = "uxInstallationProgressGroup";
+            this.uxInstallationProgressGroup.Size = new System.Drawing.Size(429, 363);
+            this.uxInstallationProgressGroup.TabIndex = 2;
+            this.uxInstallationProgressGroup.TabStop = false;
+            this.uxInstallationProgressGroup.Text = "Installation Progress";
             // 
             // uxInstallStop
             // 
@@ -671,7 +671,7 @@ namespace Com.PelreNia.ChangeDataCapture
             this.uxDbConnectionGroup.ResumeLayout(false);
             this.uxDbConnectionGroup.PerformLayout();
             ((System.ComponentModel.ISupportInitialize)(this.uxAgentServiceStatusIcon)).EndInit();
-            this.uxInstalationProgressGroup.ResumeLayout(false);
+            this.uxInstallationProgressGroup.ResumeLayout(false);
             this.uxInstallationProgressInfoGroup.ResumeLayout(false);
             this.uxInstallationProgressInfoGroup.PerformLayout();
             this.ResumeLayout(false);
@@ -697,7 +697,7 @@ namespace Com.PelreNia.ChangeDataCapture
         private System.Windows.Forms.Button uxConnectStorageDb;
         private System.Windows.Forms.Button uxConnectStagingDb;
         private System.Windows.Forms.Button uxConnectTrackedDb;
-        private System.Windows.Forms.GroupBox uxInstalationProgressGroup;
+        private System.Windows.Forms.GroupBox uxInstallationProgressGroup;
         private System.Windows.Forms.GroupBox uxInstallationProgressInfoGroup;
         private System.Windows.Forms.ProgressBar uxInstallationProgressBar;
         private System.Windows.Forms.ListView uxInstallationList;

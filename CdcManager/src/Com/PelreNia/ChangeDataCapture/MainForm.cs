@@ -249,7 +249,7 @@ namespace Com.PelreNia.ChangeDataCapture
             }
         }
 
-        private void uxStorageDb_Click(object sender, EventArgs e)
+        private void uxConnectStorageDb_Click(object sender, EventArgs e)
         {
             DatabaseConnection dbConn = new DatabaseConnection();
 
@@ -957,7 +957,7 @@ namespace Com.PelreNia.ChangeDataCapture
             if (tn != null)
             {
                 // !Checked is the state the table node would take if the click is allowed.
-                e.Cancel = !(tn).IsTableStateChangeAllowed(!e.Node.Checked);
+                e.Cancel = !tn.IsTableStateChangeAllowed(!e.Node.Checked);
             }
         }
 
