@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.Data;
 using System.Transactions;
-using System.Diagnostics;
 
 using IsolationLevel = System.Transactions.IsolationLevel;
 
@@ -191,7 +190,6 @@ namespace Com.PelreNia.ChangeDataCapture {
 		public int Process() {
 			if(!_isInitialized) Initialize();
 
-			Stopwatch swCounter = Stopwatch.StartNew();
 			Dictionary<string, DataTable> changedDataColl = new Dictionary<string, DataTable>(StringComparer.OrdinalIgnoreCase);
 			DataTable changeTranTable = new DataTable();
 			// Start at the extremes so the first row read sets both ends of the range.
@@ -225,14 +223,14 @@ namespace Com.PelreNia.ChangeDataCapture {
 
 					// Process change transactions to find transactions id range
 					using(DataTableReader tranReader = changeTranTable.CreateDataReader()) {
-						int id = tranReader.GetOrdinal("ID"), tableName = tranReader.GetOrdinal("tableName");
+						int idIndex = tranReader.GetOrdinal("ID"), tableNameIndex = tranReader.GetOrdinal("tableName");
 						while(tranReader.Read()) {
-							fromTranId = Math.Min(fromTranId, tranReader.GetInt64(id));
-							toTranId = Math.Max(toTranId, tranReader.GetInt64(id));
+							fromTranId = Math.Min(fromTranId, tranReader.GetInt64(idIndex));
+							toTranId = Math.Max(toTranId, tranReader.GetInt64(idIndex));
 
 							// we collect tables to be processed to optimize procedure calls later
-							if(!tablesCollection.Contains(tranReader.GetString(tableName))) {
-								tablesCollection.Add(tranReader.GetString(tableName));
+							if(!tablesCollection.Contains(tranReader.GetString(tableNameIndex))) {
+								tablesCollection.Add(tranReader.GetString(tableNameIndex));
 							}
 						}
 					}
@@ -280,8 +278,6 @@ namespace Com.PelreNia.ChangeDataCapture {
 			// share one connection.
 			PersistProcessingResult(changeTranTable, changedDataColl,tranCmdType, fromTranId, toTranId);
 
-			swCounter.Stop();
-
 			// Returns the count of transactions in this batch, not the number of changed values
 			// written.
 			return changeTranTable.Rows.Count;
@@ -293,15 +289,14 @@ namespace Com.PelreNia.ChangeDataCapture {
 		/// </summary>
 		/// <exception cref="CdcProcessorException">When exceptions ocurred during   table list initialization.</exception>
 		private void LoadMonitoredTables() {
-			var swCounter = Stopwatch.StartNew();
-			using(var sqlConnCdcCstore = new SqlConnection(_sqlConnStrCDCstore)) {
-				IDbCommand sqlCommandS = sqlConnCdcCstore.CreateCommand();
-				sqlCommandS.CommandText = "SelectSourceTables";
-				sqlCommandS.CommandType = CommandType.StoredProcedure;
+			using(var sqlConnCdcStore = new SqlConnection(_sqlConnStrCDCstore)) {
+				IDbCommand sqlCommand = sqlConnCdcStore.CreateCommand();
+				sqlCommand.CommandText = "SelectSourceTables";
+				sqlCommand.CommandType = CommandType.StoredProcedure;
 
 				try {
-					sqlConnCdcCstore.Open();
-					IDataReader reader = sqlCommandS.ExecuteReader();
+					sqlConnCdcStore.Open();
+					IDataReader reader = sqlCommand.ExecuteReader();
 					int nameIdx = reader.GetOrdinal("Name");
 					int idIdx = reader.GetOrdinal("ID");
 					while(reader.Read()) {
@@ -324,15 +319,14 @@ namespace Com.PelreNia.ChangeDataCapture {
 		/// </summary>
 		/// <exception cref="CdcProcessorException">When exceptions ocurred during   columns list initialization.</exception>
 		private void LoadMonitoredColumns() {
-			var swCounter = Stopwatch.StartNew();
 
-			using(var sqlConnCdcCstore = new SqlConnection(_sqlConnStrCDCstore)) {
-				IDbCommand sqlCommandS = sqlConnCdcCstore.CreateCommand();
-				sqlCommandS.CommandText = "SelectSourceCoulumns";
-				sqlCommandS.CommandType = CommandType.StoredProcedure;
+			using(var sqlConnCdcStore = new SqlConnection(_sqlConnStrCDCstore)) {
+				IDbCommand sqlCommand = sqlConnCdcStore.CreateCommand();
+				sqlCommand.CommandText = "SelectSourceCoulumns";
+				sqlCommand.CommandType = CommandType.StoredProcedure;
 				try {
-					sqlConnCdcCstore.Open();
-					IDataReader reader = sqlCommandS.ExecuteReader();
+					sqlConnCdcStore.Open();
+					IDataReader reader = sqlCommand.ExecuteReader();
 					int nameIdx = reader.GetOrdinal("Name");
 					int colIdIdx = reader.GetOrdinal("ID");
 					int tableIdIdx = reader.GetOrdinal("SourceTableId");
@@ -354,7 +348,7 @@ namespace Com.PelreNia.ChangeDataCapture {
 				}
 			}
 		}
-		#endregion;
+		#endregion
 
 		/// <summary>
 		/// Creates a new class instance of recorded change data structure for   particular table and returns it.
@@ -407,8 +401,6 @@ namespace Com.PelreNia.ChangeDataCapture {
 				throw new ArgumentOutOfRangeException("The fromTranId argument must be grater or equal 0 and lesser or equal toTranId argument.");
 			}
 
-			var swCounter = Stopwatch.StartNew();
-
 			TransactionOptions txOptions = new TransactionOptions();
 			txOptions.IsolationLevel = IsolationLevel.ReadCommitted;
 
@@ -445,10 +437,8 @@ namespace Com.PelreNia.ChangeDataCapture {
 				throw new ArgumentNullException("changeTranTable");
 			}
 
-			var swCounter = Stopwatch.StartNew();
-
-			using(SqlConnection sqlConnCdcCstore = new SqlConnection(_sqlConnStrCDCstore)) {
-				SqlCommand changeTranInsertCommand = new SqlCommand("InsertTransactionRecord",sqlConnCdcCstore);
+			using(SqlConnection sqlConnCdcStore = new SqlConnection(_sqlConnStrCDCstore)) {
+				SqlCommand changeTranInsertCommand = new SqlCommand("InsertTransactionRecord",sqlConnCdcStore);
 				changeTranInsertCommand.CommandType = CommandType.StoredProcedure;
 				changeTranInsertCommand.Parameters.Add(new SqlParameter("@ID", SqlDbType.BigInt));
 				changeTranInsertCommand.Parameters.Add(new SqlParameter("@SourceTableId", SqlDbType.Int));
@@ -462,7 +452,7 @@ namespace Com.PelreNia.ChangeDataCapture {
 
 				IAsyncResult inProgress = null;
 				try {
-					sqlConnCdcCstore.Open();
+					sqlConnCdcStore.Open();
 					foreach(DataRow changeTran in changeTranTable.Rows) {
 						changeTranInsertCommand.Parameters["@ID"].Value = changeTran["ID"];
 						changeTranInsertCommand.Parameters["@SourceTableId"].Value = 
@@ -497,8 +487,6 @@ namespace Com.PelreNia.ChangeDataCapture {
 					throw new CdcProcessorException("The error occurred while inserting processed transactions to the store database." + ex.StackTrace, ex);
 				}
 			}
-
-			swCounter.Stop();
 		}
 
 		/// <summary>
@@ -512,35 +500,33 @@ namespace Com.PelreNia.ChangeDataCapture {
 				throw new ArgumentNullException("changedData");
 			}
 
-			var swCounter = Stopwatch.StartNew();
+			using(SqlConnection sqlConnCdcStore = new SqlConnection(_sqlConnStrCDCstore)) {
+				SqlCommand changedDataInsertCommand = new SqlCommand();
+				changedDataInsertCommand.CommandType = CommandType.StoredProcedure;
+				changedDataInsertCommand.Connection = sqlConnCdcStore;
+				changedDataInsertCommand.CommandText = "InsertChangeDataRecord__" + changedData.TableName;
 
-			using(SqlConnection sqlConnCdcCstore = new SqlConnection(_sqlConnStrCDCstore)) {
-				SqlCommand log2TableInsertCommand = new SqlCommand();
-				log2TableInsertCommand.CommandType = CommandType.StoredProcedure;
-				log2TableInsertCommand.Connection = sqlConnCdcCstore;
-				log2TableInsertCommand.CommandText = "InsertChangeDataRecord__" + changedData.TableName;
-
-				log2TableInsertCommand.Parameters.Add(new SqlParameter("@ChangeTransactionId", SqlDbType.BigInt));
-				log2TableInsertCommand.Parameters.Add(new SqlParameter("@SourceRowId", SqlDbType.BigInt));
-				log2TableInsertCommand.Parameters.Add(new SqlParameter("@SourceColumnId", SqlDbType.Int));
-				log2TableInsertCommand.Parameters.Add(new SqlParameter("@SourceFieldValue", SqlDbType.Variant));
+				changedDataInsertCommand.Parameters.Add(new SqlParameter("@ChangeTransactionId", SqlDbType.BigInt));
+				changedDataInsertCommand.Parameters.Add(new SqlParameter("@SourceRowId", SqlDbType.BigInt));
+				changedDataInsertCommand.Parameters.Add(new SqlParameter("@SourceColumnId", SqlDbType.Int));
+				changedDataInsertCommand.Parameters.Add(new SqlParameter("@SourceFieldValue", SqlDbType.Variant));
 				try {
-					sqlConnCdcCstore.Open();
+					sqlConnCdcStore.Open();
 					IAsyncResult inProgress = null;
 					foreach(DataRow changeDataRow in changedData.Rows) {
-						log2TableInsertCommand.Parameters["@ChangeTransactionId"].Value = changeDataRow["ChangeTransactionId"];
-						log2TableInsertCommand.Parameters["@SourceRowId"].Value = changeDataRow["SourceRowId"];
-						log2TableInsertCommand.Parameters["@SourceColumnId"].Value = changeDataRow["SourceColumnId"];
-						log2TableInsertCommand.Parameters["@SourceFieldValue"].Value = changeDataRow["SourceFieldValue"];
+						changedDataInsertCommand.Parameters["@ChangeTransactionId"].Value = changeDataRow["ChangeTransactionId"];
+						changedDataInsertCommand.Parameters["@SourceRowId"].Value = changeDataRow["SourceRowId"];
+						changedDataInsertCommand.Parameters["@SourceColumnId"].Value = changeDataRow["SourceColumnId"];
+						changedDataInsertCommand.Parameters["@SourceFieldValue"].Value = changeDataRow["SourceFieldValue"];
 						if(inProgress != null) {
-							log2TableInsertCommand.EndExecuteNonQuery(inProgress);
+							changedDataInsertCommand.EndExecuteNonQuery(inProgress);
 						}
-						inProgress = log2TableInsertCommand.BeginExecuteNonQuery();
+						inProgress = changedDataInsertCommand.BeginExecuteNonQuery();
 					}
 					// Unlike the transaction insert, an empty table is allowed here, since a table
 					// may have no changed column in the batch.
 					if(inProgress != null) {
-						log2TableInsertCommand.EndExecuteNonQuery(inProgress);
+						changedDataInsertCommand.EndExecuteNonQuery(inProgress);
 					}
 				}
 				catch(SqlException ex) {
@@ -550,8 +536,6 @@ namespace Com.PelreNia.ChangeDataCapture {
 					throw new CdcProcessorException("The error occurred while inserting processed changed data to the store database." + ex.StackTrace, ex);
 				}
 			}
-
-			swCounter.Stop();
 		}
 
 		/// <summary>
@@ -571,21 +555,20 @@ namespace Com.PelreNia.ChangeDataCapture {
 				throw new ArgumentOutOfRangeException("The fromTranId argument must be grater or equal 0 and lesser or equal toTranId argument.");
 			}
 
-			var swCounter = Stopwatch.StartNew();
 			// The command is created before the connection and attached after Open, so the same
 			// command can carry the parameters below.
-			SqlCommand sqlCommandS = new SqlCommand();
-			sqlCommandS.CommandType = CommandType.StoredProcedure;
+			SqlCommand sqlCommand = new SqlCommand();
+			sqlCommand.CommandType = CommandType.StoredProcedure;
 			
-			using(SqlConnection sqlConnCdcCstage = new SqlConnection(_sqlConnStrCDCstage)) {
+			using(SqlConnection sqlConnCdcStage = new SqlConnection(_sqlConnStrCDCstage)) {
 				try {
-					sqlConnCdcCstage.Open();
-					sqlCommandS.Connection = sqlConnCdcCstage;
-					sqlCommandS.CommandText = "DeleteProcessedTransactions";
-					sqlCommandS.Parameters.Clear();
-					sqlCommandS.Parameters.Add(new SqlParameter("@fromTranId", fromTranId));
-					sqlCommandS.Parameters.Add(new SqlParameter("@toTranId", toTranId));
-					sqlCommandS.ExecuteNonQuery();
+					sqlConnCdcStage.Open();
+					sqlCommand.Connection = sqlConnCdcStage;
+					sqlCommand.CommandText = "DeleteProcessedTransactions";
+					sqlCommand.Parameters.Clear();
+					sqlCommand.Parameters.Add(new SqlParameter("@fromTranId", fromTranId));
+					sqlCommand.Parameters.Add(new SqlParameter("@toTranId", toTranId));
+					sqlCommand.ExecuteNonQuery();
 				}
 				catch(SqlException ex) {
 					throw new CdcProcessorException(
@@ -596,8 +579,6 @@ namespace Com.PelreNia.ChangeDataCapture {
 						"The error occurred while deleting processed change  transactions from the stage database.", ex);
 				}
 			}
-
-			swCounter.Stop();
 		}
 
 		/// <summary>
@@ -606,13 +587,13 @@ namespace Com.PelreNia.ChangeDataCapture {
 		/// <param name="changeState">General collection of change   transactions.</param>
 		/// <param name="processedState">Processed rows collection which are   transferred directly for the storing in Store database.</param>
 		/// <param name="tableId">Table ID to be used to determine columns.</param>
-		/// <param name="tranCmdT">Collection receiving the command type of each change transaction.</param>
+		/// <param name="tranCmdType">Collection receiving the command type of each change transaction.</param>
 		/// <exception cref="ArgumentNullException">When any of args is null.</exception>
 		/// <exception cref="ArgumentOutOfRangeException">When tableId argument is   lesser than 1.</exception>
 		/// <exception cref="MissingInformationException">When used storage data   base is missing the information about tracked columns.</exception>
 		private void ProcessChangeStateTable(DataTable changeState,
 			DataTable processedState, int tableId,
-			IDictionary<long,string> tranCmdT)
+			IDictionary<long,string> tranCmdType)
 		{
 			if(changeState == null) {
 				throw new ArgumentNullException("changeState");
@@ -620,15 +601,12 @@ namespace Com.PelreNia.ChangeDataCapture {
 			if(processedState == null) {
 				throw new ArgumentNullException("processedState");
 			}
-			if(tranCmdT == null) {
-				throw new ArgumentNullException("tranCmdT");
+			if(tranCmdType == null) {
+				throw new ArgumentNullException("tranCmdType");
 			}
 			if(tableId < 1) {
 				throw new ArgumentOutOfRangeException("The tableId argument must be grater than 0");
 			}
-
-			Stopwatch swCounter = Stopwatch.StartNew();
-			DataColumnCollection changeStateColumns = changeState.Columns;
 
 			List<ColumnMeta> ListOfColumnMeta = new List<ColumnMeta>();
 
@@ -636,9 +614,9 @@ namespace Com.PelreNia.ChangeDataCapture {
 				// populate column indexes collection
 				int sourceRowIdIndex = changeStateReader.GetOrdinal("SourceRowId"),
 					transIdIndex = changeStateReader.GetOrdinal("TransactionId"),
-					cmdType = changeStateReader.GetOrdinal("CmdType");
+					cmdTypeIndex = changeStateReader.GetOrdinal("CmdType");
 
-				foreach(DataColumn dataColumn in changeStateColumns) {
+				foreach(DataColumn dataColumn in changeState.Columns) {
 					// Only isChanged__ columns define the tracked set; their del__ and ins__
 					// partners must exist, or GetOrdinal throws.
 					if(dataColumn.ColumnName.StartsWith(STATE_CHANGE_COL_PREFIX)) {
@@ -664,7 +642,7 @@ namespace Com.PelreNia.ChangeDataCapture {
 					Int64 tranId = changeStateReader.GetInt64(transIdIndex);
 					// The last state row read for a transaction sets its command type, which
 					// PersistCdcStoreDbChangeTran later reads.
-					tranCmdT[tranId] = changeStateReader.GetString(cmdType);
+					tranCmdType[tranId] = changeStateReader.GetString(cmdTypeIndex);
 					foreach(ColumnMeta columnMeta in ListOfColumnMeta) {
 						// Only columns flagged as changed produce a row, so unchanged values are
 						// never stored.
@@ -675,7 +653,7 @@ namespace Com.PelreNia.ChangeDataCapture {
 							newRow["SourceColumnId"] = _monitoredColumns[tableId][columnMeta.colName];
 							// A delete has only the old value, so it takes del__; every other
 							// command type takes the new value from ins__.
-							if(tranCmdT[tranId] == "DELETE") {
+							if(tranCmdType[tranId] == "DELETE") {
 								newRow["SourceFieldValue"] = changeStateReader.GetValue(columnMeta.delColIdx);
 							} else {
 								newRow["SourceFieldValue"] = changeStateReader.GetValue(columnMeta.insColIdx);
