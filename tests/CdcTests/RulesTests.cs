@@ -130,7 +130,7 @@ namespace CdcTests
         {
             List<string> installList = new List<string>();
             SourceTable table = Table(true);
-            table.AddOrphantColumn("Weight");
+            table.AddOrphanColumn("Weight");
             TreeNodeTable node = Node(table, installList);
             Assert.Equal("DbTblHasOrphan.ico", node.ImageKey);
             node.SetInstallRequiredFlag();

@@ -26,7 +26,7 @@ namespace Com.PelreNia.ChangeDataCapture
         private const string PLACE_HOLDER_SOURCE_ROW_ID = "{sourceRowId}";
 
         private const string TRIGGER_PREFIX = "trCDC__";
-        private const string INTENT = "    ";
+        private const string INDENT = "    ";
         private const string STATE_CHANGE_COL_PREFIX = "isChanged__";
         private const string STATE_CHANGE_COL_PREFIX_INS = "ins__";
         private const string STATE_CHANGE_COL_PREFIX_DEL = "del__";
@@ -293,7 +293,7 @@ namespace Com.PelreNia.ChangeDataCapture
                 }
                 // Types are inserted verbatim, such as varchar(100). Each line starts with a
                 // comma, so the template has to provide the column that comes before the list.
-                caseRelevantColumns.AppendLine(INTENT + ",[" + EscapeIdentifier(columnNames[i]) + "] " + columnTypes[i]);
+                caseRelevantColumns.AppendLine(INDENT + ",[" + EscapeIdentifier(columnNames[i]) + "] " + columnTypes[i]);
             }
 
             builder.Replace(PLACE_HOLDER_DATABASE_NAME, _stageDbConnStr.InitialCatalog);
@@ -355,9 +355,9 @@ namespace Com.PelreNia.ChangeDataCapture
                 // Each tracked column produces three groups that end up in this order: all the
                 // isChanged__ flags, then all the del__ values, then all the ins__ values. The
                 // SP's select list depends on this order.
-                caseRelevantColumns.AppendLine(INTENT + ",dbo.isDifferent(I.[" + safeCol + "] ,D.[" + safeCol + "]) [" + STATE_CHANGE_COL_PREFIX + safeCol + "]");
-                delColumns.AppendLine(INTENT + ",D.[" + safeCol + "] [" + STATE_CHANGE_COL_PREFIX_DEL + safeCol + "]");
-                insColumns.AppendLine(INTENT + ",I.[" + safeCol + "] [" + STATE_CHANGE_COL_PREFIX_INS + safeCol + "]"); 
+                caseRelevantColumns.AppendLine(INDENT + ",dbo.isDifferent(I.[" + safeCol + "] ,D.[" + safeCol + "]) [" + STATE_CHANGE_COL_PREFIX + safeCol + "]");
+                delColumns.AppendLine(INDENT + ",D.[" + safeCol + "] [" + STATE_CHANGE_COL_PREFIX_DEL + safeCol + "]");
+                insColumns.AppendLine(INDENT + ",I.[" + safeCol + "] [" + STATE_CHANGE_COL_PREFIX_INS + safeCol + "]"); 
             }
 
             // The trailing blank lines keep the three groups apart once they are joined in a
@@ -427,7 +427,7 @@ namespace Com.PelreNia.ChangeDataCapture
             sqlCmd.Parameters["@TableId"].Direction = ParameterDirection.Output;
             // The output @TableId is read after execution. If the SP leaves it NULL, the cast to
             // int throws.
-            int retVal = sqlCmd.ExecuteNonQuery();
+            sqlCmd.ExecuteNonQuery();
             //Get table ID
             int tableId = (int)sqlCmd.Parameters["@TableId"].Value;
 
@@ -438,13 +438,10 @@ namespace Com.PelreNia.ChangeDataCapture
             // The VarChar parameter has no size set, and its value is reset for each column so one
             // command is reused for every insert.
             sqlCmd.Parameters.Add(new SqlParameter("@ColumnName", SqlDbType.VarChar));
-            // The rows-affected count is only accumulated here and is never returned.
-            int rowsAffected = 0;
             foreach (string column in columnNames)
             {
                 sqlCmd.Parameters["@ColumnName"].Value = column;
-                retVal = sqlCmd.ExecuteNonQuery();
-                rowsAffected = rowsAffected + retVal;
+                sqlCmd.ExecuteNonQuery();
             }
         }
 
@@ -469,20 +466,20 @@ namespace Com.PelreNia.ChangeDataCapture
                 conn.Open();
                 // This is a local transaction on the store database only. Both the table row and
                 // its column rows commit together or not at all.
-                SqlTransaction orTran = conn.BeginTransaction();
+                SqlTransaction transaction = conn.BeginTransaction();
                 try
                 {
                     SqlCommand sqlCmd = new SqlCommand();
                     sqlCmd.Connection = conn;
-                    sqlCmd.Transaction = orTran;
+                    sqlCmd.Transaction = transaction;
                     AddTableAndColumnsToDictionary(tableName, columnNames, sqlCmd);
-                    orTran.Commit();
+                    transaction.Commit();
                 }
                 catch (Exception e)
                 {
                     try
                     {
-                        orTran.Rollback();
+                        transaction.Rollback();
                     }
                     catch
                     {
@@ -548,16 +545,16 @@ namespace Com.PelreNia.ChangeDataCapture
             using (TransactionScope ts = new TransactionScope(TransactionScopeOption.RequiresNew))
             {
                 //Monitored database
-                using (SqlConnection slaveConn = new SqlConnection(_monitorDbConnStr.ConnectionString))
+                using (SqlConnection monitorConn = new SqlConnection(_monitorDbConnStr.ConnectionString))
                 {
                     //Stage database
                     using (SqlConnection stageConn = new SqlConnection(_stageDbConnStr.ConnectionString))
                     {
                         //CDC database
-                        using (SqlConnection cdcConn = new SqlConnection(_storeDbConnStr.ConnectionString))
+                        using (SqlConnection storeConn = new SqlConnection(_storeDbConnStr.ConnectionString))
                         {
-                            cdcConn.Open();
-                            sqlCmd.Connection = cdcConn;
+                            storeConn.Open();
+                            sqlCmd.Connection = storeConn;
 
                             // This runs first because it is the only step that uses a stored
                             // procedure with parameters. The lines after it reset CommandType and
@@ -594,8 +591,8 @@ namespace Com.PelreNia.ChangeDataCapture
                             // The monitored database is opened last so the capture trigger is
                             // created only after the stage tables and the IdentifyChanges SP it
                             // depends on exist in the same transaction.
-                            slaveConn.Open();
-                            sqlCmd.Connection = slaveConn;
+                            monitorConn.Open();
+                            sqlCmd.Connection = monitorConn;
                             sqlCmd.CommandText = sqlCaptureTrigger;
                             sqlCmd.ExecuteNonQuery();
                             // A cancel here still throws before Complete, so even after every
@@ -625,12 +622,12 @@ namespace Com.PelreNia.ChangeDataCapture
                 throw new ArgumentException("The tableIdentifier argument is null or empty.");
             }
 
-            using (SqlConnection slaveConn = new SqlConnection(_monitorDbConnStr.ConnectionString))
+            using (SqlConnection monitorConn = new SqlConnection(_monitorDbConnStr.ConnectionString))
             {
                 // tableSchema is validated inside BuildDropTriggerSql, which throws before the
                 // connection is opened.
-                SqlCommand sqlCmd = new SqlCommand(BuildDropTriggerSql(tableSchema, tableIdentifier, SqlTemplates.TemplateDropTrigger), slaveConn);
-                slaveConn.Open();
+                SqlCommand sqlCmd = new SqlCommand(BuildDropTriggerSql(tableSchema, tableIdentifier, SqlTemplates.TemplateDropTrigger), monitorConn);
+                monitorConn.Open();
                 sqlCmd.ExecuteNonQuery();
             }
         }
@@ -729,7 +726,7 @@ namespace Com.PelreNia.ChangeDataCapture
         public bool HasOrphanTriggerColumn
         {
             // The list is only initialised in the constructor, so this is never null.
-            get { return (_orphanTriggerCols.Count > 0) ? true : false; }
+            get { return _orphanTriggerCols.Count > 0; }
         }
 
         public SourceColumn PrimaryKey
@@ -784,7 +781,7 @@ namespace Com.PelreNia.ChangeDataCapture
             _columns.Add(newColumn.ColumnName, newColumn);
         }
 
-        public void AddOrphantColumn(string columnName)
+        public void AddOrphanColumn(string columnName)
         {
             if (string.IsNullOrEmpty(columnName))
             {

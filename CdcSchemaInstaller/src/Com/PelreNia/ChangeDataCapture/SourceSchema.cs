@@ -178,7 +178,7 @@ namespace Com.PelreNia.ChangeDataCapture
             _srcTableCol = new DataTable("SourceTableColumn");
             _srcTableCol.CaseSensitive = false;
 
-            _srcTrackedTable = new DataTable("SourceTrckedTable");
+            _srcTrackedTable = new DataTable("SourceTrackedTable");
             _srcTrackedTable.CaseSensitive = false;
 
             _srcTablePrimKeyUniqueCol = new DataTable("SourceTablePrimKey");
@@ -376,7 +376,7 @@ namespace Com.PelreNia.ChangeDataCapture
                 // Columns named in the trigger but gone from the table are recorded as orphans.
                 if (!srcTbl.Columns.ContainsKey(trigColName))
                 {
-                    srcTbl.AddOrphantColumn(trigColName);
+                    srcTbl.AddOrphanColumn(trigColName);
                 }
             }
 
@@ -559,7 +559,7 @@ namespace Com.PelreNia.ChangeDataCapture
         public int StoreSourceColumnOrdinal
         {
             // Zero means the store ordinal was never assigned, since valid ordinals start at 1.
-            get { if (_storeSrcColOrdinal <= 0) { throw new InvalidOperationException("The store database source column ordinal position not initialized."); }; return _storeSrcColOrdinal; }
+            get { if (_storeSrcColOrdinal <= 0) { throw new InvalidOperationException("The store database source column ordinal position not initialized."); } return _storeSrcColOrdinal; }
             set { _storeSrcColOrdinal = value; }
         }
     }
