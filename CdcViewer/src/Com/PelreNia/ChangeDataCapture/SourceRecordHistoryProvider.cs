@@ -197,11 +197,11 @@ namespace Com.PelreNia.ChangeDataCapture {
 
             using (SqlConnection conn = new SqlConnection(this._storeDbConnString)) {
                 using (SqlCommand cmd = new SqlCommand(SQL_SELECT_TABLE_COLUMNS, conn)) {
-                    using (SqlDataAdapter dt = new SqlDataAdapter(cmd)) {
+                    using (SqlDataAdapter da = new SqlDataAdapter(cmd)) {
                         cmd.Parameters.Add(new SqlParameter("@tableId", forTableId));
                         conn.Open();
                         DataTable dtCols = new DataTable();
-                        dt.Fill(dtCols);
+                        da.Fill(dtCols);
 
                         // Cached even when empty, so a table with no columns is not queried again.
                         this._tableIdToColumns.Add(forTableId, dtCols);
