@@ -166,7 +166,7 @@ namespace CdcTests
         private class Agent : CdcProcessorService
         {
             public void Pause() { OnPause(); }
-            public void Stop() { OnStop(); }
+            public new void Stop() { OnStop(); }
             public object Field(string name) { return typeof(CdcProcessorService).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(this); }
             public void Field(string name, object value) { typeof(CdcProcessorService).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(this, value); }
         }
