@@ -120,13 +120,16 @@ namespace CdcTests
         public void InstallingATrackedTableAgain_KeepsItsStoreRows_AndTracksTheNewColumns()
         {
             Install("ID", "Name");
+            // A change still staged when the table is installed again is kept, and processed after it.
+            Sql(_shop, "INSERT INTO Customer VALUES (4, 'Cy', 'Oslo', 1)");
             SourceTable table = Install("ID", "Name", "City", "Note");
             Assert.Equal(new[] { "id", "name", "city", "note" }, table.GetToActivateColNames());
             Assert.Equal(1L, Sql(_store, "SELECT COUNT(*) FROM SourceTable"));
             Assert.Equal("name,city", Sql(_store, "SELECT MAX(CASE OrdinalPosition WHEN 2 THEN Name END) + ',' + MAX(CASE OrdinalPosition WHEN 3 THEN Name END) FROM SourceColumn"));
 
             Sql(_shop, "INSERT INTO Customer VALUES (5, 'Dan', 'Riga', 12.34)");
-            Assert.Equal(1, Process());
+            Assert.Equal(2, Process());
+            Assert.Equal(new[] { "id INSERT 4", "name INSERT Cy" }, History(4));
             Assert.Contains("city INSERT Riga", History(5));
             Assert.Contains("note INSERT 12.34", History(5));
         }

@@ -188,6 +188,9 @@ namespace CdcTests
             Assert.Equal(new[] { "int", "nvarchar(50)", "money", "nvarchar(max)" }, table.GetToActivateColTypes());
             string stage = installer.BuildInsertedOrDeletedStageTableSql("dbo$Product", new[] { "Name" }, new[] { "nvarchar(50)" }, "{dbName}.{tableIdentifier}{columnsList}");
             Assert.Equal("Stage.dbo$Product    ,[Name] nvarchar(50)" + Environment.NewLine, stage);
+            string addColumns = installer.BuildInsertedOrDeletedStageTableSql("dbo$Product", new[] { "a'b]" }, new[] { "int" }, "{addColumnsList}");
+            Assert.Contains("(@stageTable), N'a''b]', 'ColumnId') IS NULL", addColumns);
+            Assert.Contains("N' ADD [a''b]]] int NULL')", addColumns);
             Assert.Equal("Store.dbo$Product", installer.BuildChangedDataTableSql("dbo$Product", "{dbName}.{tableIdentifier}"));
             Assert.Equal("[dbo].[trCDC__dbo$Product]", installer.BuildDropTriggerSql("dbo", "dbo$Product", "[{tableSchema}].[{triggerPrefix}{tableIdentifier}]"));
 

@@ -24,6 +24,7 @@ namespace Com.PelreNia.ChangeDataCapture
         private const string PLACE_HOLDER_TRIGGER_PREFIX = "{triggerPrefix}";
         private const string PLACE_HOLDER_COLUMNS_BITMASK = "{columnsBitMask}";
         private const string PLACE_HOLDER_SOURCE_ROW_ID = "{sourceRowId}";
+        private const string PLACE_HOLDER_ADD_COLUMNS_LIST = "{addColumnsList}";
 
         private const string TRIGGER_PREFIX = "trCDC__";
         private const string INDENT = "    ";
@@ -282,7 +283,7 @@ namespace Com.PelreNia.ChangeDataCapture
             int caseRelevantColumnsLength = columnNames.Length*30;
             StringBuilder builder = new StringBuilder(template, template.Length + caseRelevantColumnsLength);
             StringBuilder caseRelevantColumns = new StringBuilder(caseRelevantColumnsLength);
-
+            StringBuilder addColumns = new StringBuilder(caseRelevantColumnsLength * 6);
 
             //Build columns list
             for (int i = 0; i < columnNames.Length; i++)
@@ -294,11 +295,16 @@ namespace Com.PelreNia.ChangeDataCapture
                 // Types are inserted verbatim, such as varchar(100). Each line starts with a
                 // comma, so the template has to provide the column that comes before the list.
                 caseRelevantColumns.AppendLine(INDENT + ",[" + EscapeIdentifier(columnNames[i]) + "] " + columnTypes[i]);
+                // A table that already exists gets each column it lacks, nullable; the template
+                // names the table in @stageTable, so the ALTER runs as dynamic SQL.
+                addColumns.AppendLine("IF COLUMNPROPERTY(OBJECT_ID(@stageTable), N'" + columnNames[i].Replace("'", "''") + "', 'ColumnId') IS NULL");
+                addColumns.AppendLine(INDENT + "EXEC (N'ALTER TABLE ' + @stageTable + N' ADD [" + EscapeIdentifier(columnNames[i]).Replace("'", "''") + "] " + columnTypes[i] + " NULL')");
             }
 
             builder.Replace(PLACE_HOLDER_DATABASE_NAME, _stageDbConnStr.InitialCatalog);
             builder.Replace(PLACE_HOLDER_TABLE_IDENTIFIER, tableIdentifier);
             builder.Replace(PLACE_HOLDER_CASE_RELEVANT_COLUMNS_LIST, caseRelevantColumns.ToString());
+            builder.Replace(PLACE_HOLDER_ADD_COLUMNS_LIST, addColumns.ToString());
 
             return builder.ToString();
         }
